@@ -4,5 +4,3 @@ namespace DaltaNex.Services;
 /// Explicit values; keep them fixed when adding members.
 /// </summary>
 public enum CatalogShelf { Trending = 7, NewReleases = 8, Latest = 9, All = 10 }
-
-public enum Skin { Dark, Light }
