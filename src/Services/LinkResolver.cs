@@ -5,6 +5,11 @@ namespace DaltaNex.Services;
 
 public sealed class LinkResolver
 {
+    private readonly ITikTokPage _page;
+
+    /// <summary>Links are opened through <paramref name="page"/> where plain lookups fall short.</summary>
+    public LinkResolver(ITikTokPage page) => _page = page;
+
     static readonly char[] TokenSeparators = { '\n', '\r', '\t', ' ', ',', ';' };
 
     public static bool HasLink(string text)
@@ -78,7 +83,7 @@ public sealed class LinkResolver
         }
     }
 
-    /// <summary>Serializes every WebSearchService navigation.</summary>
+    /// <summary>Serializes every navigation of the page.</summary>
     static readonly SemaphoreSlim NavGate = new(1, 1);
 
     static async Task<T> NavAsync<T>(Func<Task<T>> call)
@@ -89,7 +94,7 @@ public sealed class LinkResolver
     }
 
     /// <summary>Drama id first, then the video-id lookups.</summary>
-    static async Task AddIdAsync(string id, ExpandResult res, HashSet<string> seen, IProgress<string>? log, CancellationToken ct)
+    async Task AddIdAsync(string id, ExpandResult res, HashSet<string> seen, IProgress<string>? log, CancellationToken ct)
     {
         // The seen set here is the bucket's own, so this only skips repeats inside one work item.
         if (seen.Contains(id)) return;
@@ -99,11 +104,11 @@ public sealed class LinkResolver
         log?.Report($"Looking up {id}…");
         var a = await Resolver.AwemeToDramaIdAsync(id, ct);
         if (a != null) { Add(res, seen, Bare(a)); return; }
-        var via = await NavAsync(() => WebSearchService.Instance.VideoToDramaIdAsync(id, null, ct));
+        var via = await NavAsync(() => _page.VideoToDramaIdAsync(id, null, ct));
         if (via != null) Add(res, seen, Bare(via)); else res.Failed++;
     }
 
-    static async Task ExpandUrlAsync(string text, ExpandResult res, HashSet<string> seen, IProgress<string>? log, CancellationToken ct)
+    async Task ExpandUrlAsync(string text, ExpandResult res, HashSet<string> seen, IProgress<string>? log, CancellationToken ct)
     {
         // Trailing punctuation from pasted prose, such as "link)." becoming "link", is stripped
         // before parsing.
@@ -126,7 +131,7 @@ public sealed class LinkResolver
             // link cannot loop back here.
             if (t != null && !IsShortLink(t)) { await ExpandUrlAsync(t.AbsoluteUri, res, seen, log, ct); return; }
             // fall back to loading the page
-            var (id, title) = await NavAsync(() => WebSearchService.Instance.NavResolveVideoAsync(url, ct));
+            var (id, title) = await NavAsync(() => _page.NavResolveVideoAsync(url, ct));
             if (id != null) { Add(res, seen, Bare(id)); return; }
             // The second value is parsed as a URL here; when it is not one, Parse returns null and
             // the link counts as failed.
@@ -143,7 +148,7 @@ public sealed class LinkResolver
         if (IsPineDramaHost(u))
         {
             log?.Report("Resolving PineDrama link…");
-            var (id, canon) = await NavAsync(() => WebSearchService.Instance.NavResolveVideoAsync(url, ct));
+            var (id, canon) = await NavAsync(() => _page.NavResolveVideoAsync(url, ct));
             if (id != null) { Add(res, seen, Bare(id)); return; }
             var cu = TikTokUrls.Parse(canon);
             // Recursion needs a different URL off the PineDrama hosts, so it cannot revisit this
@@ -159,7 +164,7 @@ public sealed class LinkResolver
             log?.Report("Finding the drama for this video…");
             var aw = await Resolver.AwemeToDramaIdAsync(vid.Groups[1].Value, ct);
             if (aw != null) { Add(res, seen, Bare(aw)); return; }
-            var via = await NavAsync(() => WebSearchService.Instance.VideoToDramaIdAsync(vid.Groups[1].Value, url, ct));
+            var via = await NavAsync(() => _page.VideoToDramaIdAsync(vid.Groups[1].Value, url, ct));
             if (via != null) Add(res, seen, Bare(via)); else res.Failed++;
             return;
         }
@@ -171,7 +176,7 @@ public sealed class LinkResolver
         {
             string handle = prof.Groups[1].Value;
             log?.Report($"Scanning @{handle} for dramas…");
-            var list = await NavAsync(() => WebSearchService.Instance.ScanProfileAsync(handle, log, ct));
+            var list = await NavAsync(() => _page.ScanProfileAsync(handle, log, ct));
             // An empty scan counts as one failure.
             if (list.Count > 0)
             {

@@ -67,13 +67,13 @@ public static class Maintenance
     }
 
     /// <summary>
-    /// Sign out of TikTok and forget the session. Returns whether the WebView2
-    /// profile folder is gone.
+    /// Sign out of TikTok on <paramref name="page"/> and forget the session. Returns whether the
+    /// WebView2 profile folder is gone.
     /// </summary>
-    public static async Task<bool> LogoutAsync()
+    public static async Task<bool> LogoutAsync(ITikTokPage page)
     {
         // The WebView shuts down before stores and folders are cleared so it can't rewrite them.
-        await WebSearchService.Instance.SignOutAndShutdownAsync();
+        await page.SignOutAndShutdownAsync();
         try
         {
             CookieStore.Clear();
@@ -84,7 +84,7 @@ public static class Maintenance
             // used.
             return !Directory.Exists(CookieStore.WebViewDir);
         }
-        finally { WebSearchService.Instance.EndSignOut(); }
+        finally { page.EndSignOut(); }
     }
 
     /// <summary>
@@ -102,11 +102,11 @@ public static class Maintenance
     }
 
     /// <summary>Logged out + cache cleared + settings default.</summary>
-    public static async Task ResetToDefaultAsync()
+    public static async Task ResetToDefaultAsync(ITikTokPage page)
     {
         // Logout runs first so session files are released before the cache and settings are
         // cleared.
-        await LogoutAsync();
+        await LogoutAsync(page);
         ClearCache();
         AppSettings.Reset();
     }

@@ -66,6 +66,20 @@ public static class TikTokUrls
         catch { return null; }
     }
 
+    /// <summary>
+    /// Where a request for a TikTok URL is sent: to the origin in the TSD_TIKTOK_ORIGIN
+    /// environment variable when it is set (the stand-in server of tests and trial runs), keeping
+    /// the path and query; otherwise to the URL itself. Other hosts are never redirected.
+    /// </summary>
+    public static string ForRequest(string url)
+    {
+        var origin = Environment.GetEnvironmentVariable("TSD_TIKTOK_ORIGIN");
+        if (string.IsNullOrWhiteSpace(origin) || !Uri.TryCreate(url, UriKind.Absolute, out var u)
+            || !IsAllowedHost(SafeIdnHost(u) ?? ""))
+            return url;
+        return origin.TrimEnd('/') + u.PathAndQuery;
+    }
+
     public static bool IsAllowedPage(string uri)
     {
         try

@@ -13,7 +13,7 @@ using DaltaNex.Models;
 
 namespace DaltaNex.Services;
 
-public sealed class WebSearchService
+public sealed class WebSearchService : ITikTokPage
 {
     public static WebSearchService Instance { get; } = new();
 
@@ -26,9 +26,6 @@ public sealed class WebSearchService
     private int _holderLife;
     private bool _signingOut;
     private TaskCompletionSource<bool>? _pendingNav;
-
-    /// storeRegion value that the page resolves itself from the logged-in account.
-    public const string AutoStoreRegion = "auto";
 
     public void Attach(Panel host) => _host = host;
 
@@ -241,7 +238,7 @@ public sealed class WebSearchService
     }
 
     /// In-page GET of a /api/drama/* endpoint using the TikTok web client's parameter set. When storeRegion in
-    /// <paramref name="query"/> is <see cref="AutoStoreRegion"/>, the page resolves it from the logged-in account,
+    /// <paramref name="query"/> is <see cref="ITikTokPage.AutoStoreRegion"/>, the page resolves it from the logged-in account,
     /// falling back to the page's region.
     public async Task<string> DramaApiAsync(string path, IReadOnlyDictionary<string, string> query, CancellationToken ct = default)
     {
@@ -379,7 +376,7 @@ public sealed class WebSearchService
 
     /// Extracts a video's drama id: first directly via item/detail (no page navigation), parsing any dramaID-keyed node
     /// out of its JSON; falls back to the slower page-navigation path only when that direct fetch returns nothing.
-    public async Task<string?> VideoToDramaIdAsync(string videoId, string fullUrl, CancellationToken ct = default)
+    public async Task<string?> VideoToDramaIdAsync(string videoId, string? fullUrl, CancellationToken ct = default)
     {
         // An id that fails validation is never put into a request.
         if (!DownloadJob.IsValidId(videoId)) return null;
@@ -388,7 +385,7 @@ public sealed class WebSearchService
         try
         {
             await EnsureAsync();
-            if (ExtractDramaId(await FetchNoGateAsync(ItemDetailUrl(videoId), ct)) is { } viaApi) return viaApi;
+            if (Resolver.ExtractDramaId(await FetchNoGateAsync(Resolver.ItemDetailUrl(videoId), ct)) is { } viaApi) return viaApi;
         }
         catch (ObjectDisposedException) { return null; }
         catch { }
@@ -396,7 +393,7 @@ public sealed class WebSearchService
 
         // When fullUrl is not allowed, a video URL built from the id is used instead; "@x" fills
         // the handle segment.
-        var navUrl = TikTokUrls.IsAllowedPage(fullUrl) ? fullUrl : $"https://www.tiktok.com/@x/video/{videoId}";
+        var navUrl = fullUrl != null && TikTokUrls.IsAllowedPage(fullUrl) ? fullUrl : $"https://www.tiktok.com/@x/video/{videoId}";
         var (navDrama, _) = await NavResolveVideoAsync(navUrl, ct);
         return navDrama;
     }
@@ -434,7 +431,7 @@ public sealed class WebSearchService
                         body = await RecoverDramaPageAsync(profileUrl, secUid, cursor, dramas.Count, log, ct);
                     }
                     if (string.IsNullOrWhiteSpace(body)) break;
-                    var (raw, hasMore, next) = ParseDramaList(body, seen, dramas);
+                    var (raw, hasMore, next) = SearchService.ParseDramaList(body, seen, dramas);
                     log?.Report($"Scanning @{handle} — {dramas.Count} drama(s) so far…");
                     // The loop stops on an empty page, no more pages, a missing cursor, or a
                     // cursor that did not move. The last one keeps a repeating cursor from
@@ -631,63 +628,6 @@ public sealed class WebSearchService
         return "";
     }
 
-    /// Parses one `drama_list` JSON page, appends unseen real dramas in listed order, and returns the page counters.
-    /// `dramaID` may arrive as a number or a string, so both forms are read, and `hasMore` falls back to
-    /// "was the list non-empty" when the flag is absent.
-    private static (int RawCount, bool HasMore, string? NextCursor) ParseDramaList(string body, HashSet<string> seen, List<CartDrama> into)
-    {
-        try
-        {
-            using var doc = JsonDocument.Parse(body);
-            var root = doc.RootElement;
-
-            var raw = 0;
-            if (root.TryGetProperty("dramaList", out var list) && list.ValueKind == JsonValueKind.Array)
-            {
-                raw = list.GetArrayLength();
-                foreach (var d in list.EnumerateArray())
-                {
-                    // A numeric id is taken as its raw JSON text, so large ids keep every digit.
-                    // Example: 7391234567890123456 stays exact rather than being rounded as a
-                    // double.
-                    var id = d.TryGetProperty("dramaID", out var i)
-                        ? (i.ValueKind == JsonValueKind.Number ? i.GetRawText() : i.GetString())
-                        : null;
-                    // Blank ids, "0" ids and ids already seen are skipped. Because seen lives for
-                    // the whole scan, a drama listed on two pages is kept once.
-                    if (string.IsNullOrEmpty(id) || id == "0" || !seen.Add(id)) continue;
-                    var name = d.TryGetProperty("dramaName", out var n) ? n.GetString() ?? "" : "";
-                    var numVideos = d.TryGetProperty("numVideos", out var nv) && nv.TryGetInt32(out var nvInt) ? nvInt : 0;
-                    var numWatched = ReadLong(d, "numWatched");
-                    var desc = d.TryGetProperty("description", out var ds) ? ds.GetString() ?? "" : "";
-                    var limited = d.TryGetProperty("isLimitedFree", out var lf) && lf.ValueKind == JsonValueKind.True;
-                    into.Add(new CartDrama
-                    {
-                        DramaId = id, Name = name.Length > 0 ? name : "Drama " + id, NumVideos = numVideos,
-                        NumWatched = numWatched, Description = desc, IsLimitedFree = limited,
-                        CoverUrl = SearchService.PickCover(d),
-                    });
-                }
-            }
-
-            var hasMore = root.TryGetProperty("hasMore", out var hm)
-                ? (hm.ValueKind == JsonValueKind.True || (hm.ValueKind == JsonValueKind.Number && hm.TryGetInt32(out var hi) && hi == 1))
-                : raw > 0;
-            var nextCursor = root.TryGetProperty("cursor", out var cu)
-                ? (cu.ValueKind == JsonValueKind.Number ? cu.GetRawText() : cu.GetString())
-                : null;
-            return (raw, hasMore, nextCursor);
-        }
-        catch { return (0, false, null); }
-    }
-
-    /// Full desktop item/detail URL with itemId appended.
-    private static string ItemDetailUrl(string itemId) =>
-        "https://www.tiktok.com/api/item/detail/?aid=1988&app_name=tiktok_web&channel=tiktok_web&device_platform=web_pc" +
-        "&language=en&region=US&priority_region=US&os=windows&cookie_enabled=true&screen_width=1920&screen_height=1080" +
-        "&browser_language=en-US&browser_platform=Win32&browser_name=Mozilla&browser_version=5.0&browser_online=true" +
-        "&app_language=en&webcast_language=en&tz_name=America/New_York&itemId=" + Uri.EscapeDataString(itemId);
-
     private static string DramaListJs(string secUid, string cursor)
     {
         var s = JsStr(secUid);
@@ -745,66 +685,6 @@ public sealed class WebSearchService
             return string.IsNullOrEmpty(s) ? null : s;
         }
         catch { return null; }
-    }
-
-    /// Parse item/detail JSON, returning the first dramaID field anywhere structurally (number or string form).
-    private static string? ExtractDramaId(string body)
-    {
-        if (string.IsNullOrWhiteSpace(body)) return null;
-        try
-        {
-            using var doc = JsonDocument.Parse(body);
-            return FindDramaId(doc.RootElement);
-        }
-        catch { return null; }
-    }
-
-    private static string? FindDramaId(JsonElement el)
-    {
-        switch (el.ValueKind)
-        {
-            case JsonValueKind.Object:
-                foreach (var prop in el.EnumerateObject())
-                {
-                    // An id of "0" does not end the search. Its value is still searched, and then
-                    // the later siblings.
-                    if (prop.NameEquals("dramaID") || prop.NameEquals("dramaId"))
-                    {
-                        var id = prop.Value.ValueKind switch
-                        {
-                            JsonValueKind.String => prop.Value.GetString(),
-                            JsonValueKind.Number => prop.Value.GetRawText(),
-                            _ => null,
-                        };
-                        if (!string.IsNullOrEmpty(id) && id != "0") return id;
-                    }
-
-                    var nested = FindDramaId(prop.Value);
-                    if (nested is not null) return nested;
-                }
-                break;
-
-            case JsonValueKind.Array:
-                foreach (var child in el.EnumerateArray())
-                {
-                    var nested = FindDramaId(child);
-                    if (nested is not null) return nested;
-                }
-                break;
-        }
-        return null;
-    }
-
-    private static long ReadLong(JsonElement obj, string prop)
-    {
-        if (!obj.TryGetProperty(prop, out var v)) return 0;
-        // Values that are absent, non-numeric or overflowing read as 0.
-        return v.ValueKind switch
-        {
-            JsonValueKind.String => long.TryParse(v.GetString(), out var a) ? a : 0,
-            JsonValueKind.Number => v.TryGetInt64(out var b) ? b : 0,
-            _ => 0,
-        };
     }
 
     private static string FetchJs(string url) =>

@@ -1,0 +1,192 @@
+// Stand-in for TikTok's web servers, for tests: an HTTP server on this machine's loopback that
+// serves, from the Catalog it is handed, every path the engine, the stand-in page and the yt-dlp
+// stand-in call. The engine reaches it through TSD_TIKTOK_ORIGIN (TikTokUrls.ForRequest).
+using System.Collections.Specialized;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace DaltaNex.Stubs;
+
+/// <summary>The TikTok stand-in server.</summary>
+public sealed class TikTokServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly Catalog _catalog;
+
+    /// <summary>Where it listens, e.g. "http://127.0.0.1:40123".</summary>
+    public string Origin { get; }
+
+    /// <summary>Paths asked for, in order, for tests that check what was called.</summary>
+    public List<string> Requests { get; } = new();
+
+    /// <summary>Starts serving <paramref name="catalog"/> on a free loopback port.</summary>
+    public TikTokServer(Catalog catalog)
+    {
+        _catalog = catalog;
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Origin = $"http://{IPAddress.Loopback}:{port}";
+        _listener.Prefixes.Add(Origin + "/");
+        _listener.Start();
+        _ = Task.Run(LoopAsync);
+    }
+
+    /// <summary>Stops serving.</summary>
+    public void Dispose() => _listener.Close();
+
+    private async Task LoopAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await _listener.GetContextAsync(); }
+            catch { return; }
+            _ = Task.Run(() =>
+            {
+                try { Route(ctx.Request, ctx.Response); }
+                catch { ctx.Response.StatusCode = 500; }
+                finally { try { ctx.Response.Close(); } catch { } }
+            });
+        }
+    }
+
+    private void Route(HttpListenerRequest req, HttpListenerResponse resp)
+    {
+        var path = req.Url!.AbsolutePath;
+        var q = req.QueryString;
+        lock (Requests) Requests.Add(req.Url.PathAndQuery);
+        var signedIn = req.Cookies["sessionid"] is { Value.Length: > 0 };
+
+        if (_catalog.Redirects.TryGetValue(path, out var target))
+        {
+            resp.StatusCode = 302;
+            resp.RedirectLocation = target;
+            return;
+        }
+        Match m;
+        switch (path)
+        {
+            case "/api/drama/detail/":
+                Json(resp, FindDrama(q["dramaId"]) is { } d
+                    ? (object)new { statusCode = 0, dramaInfo = DramaNode(d) }
+                    : new { statusCode = 10404, statusMsg = "drama not found" });
+                return;
+            case "/api/drama/video_list/":
+                if (FindDrama(q["dramaId"]) is not { } drama) { Json(resp, new { statusCode = 10404, statusMsg = "drama not found" }); return; }
+                var (items, more, next) = Page(drama.Episodes, q);
+                Json(resp, new
+                {
+                    statusCode = 0, hasMore = more, cursor = next,
+                    itemList = items.Select(e => new { id = e.Id, desc = e.Desc, createTime = e.CreateTime, episode = drama.Episodes.IndexOf(e) + 1 }),
+                });
+                return;
+            case "/api/drama/search/":
+                if (!signedIn) { Json(resp, new { statusCode = 8, statusMsg = "login required" }); return; }
+                var keyword = q["keyword"] ?? "";
+                DramaList(resp, _catalog.Dramas.Where(x => x.Name.Contains(keyword, StringComparison.OrdinalIgnoreCase)).ToList(), q);
+                return;
+            case "/api/drama/user/drama_list/":
+                var profile = _catalog.Profiles.FirstOrDefault(p => p.SecUid == q["secUid"]);
+                DramaList(resp, profile?.DramaIds.Select(FindDrama).OfType<CatalogDrama>().ToList() ?? new(), q);
+                return;
+            case "/api/item/detail/":
+                Json(resp, FindVideo(q["itemId"]) is { } found
+                    ? (object)new { statusCode = 0, itemInfo = new { itemStruct = ItemNode(found.Video, found.Drama) } }
+                    : new { statusCode = 10204, statusMsg = "item doesn't exist" });
+                return;
+            case "/passport/web/account/info/":
+                Json(resp, signedIn
+                    ? new { data = (object?)new { username = _catalog.Account.UniqueId, screen_name = _catalog.Account.Nickname, avatar_url = _catalog.Account.AvatarUrl } }
+                    : new { data = (object?)null });
+                return;
+            case "/":
+                Page(resp, new { });
+                return;
+        }
+        if ((m = Regex.Match(path, @"^/cover/(\d+)\.jpg$")).Success && FindDrama(m.Groups[1].Value)?.CoverFile is { } cover)
+            File(resp, cover, "image/jpeg");
+        else if ((m = Regex.Match(path, @"^/media/(\d+)/([\w.-]+)$")).Success
+                 && FindVideo(m.Groups[1].Value)?.Video.Formats.FirstOrDefault(f => f.Id == m.Groups[2].Value) is { } format)
+            File(resp, format.File, "video/mp4");
+        else if ((m = Regex.Match(path, @"^/subtitle/(\d+)/([\w-]+)$")).Success
+                 && FindVideo(m.Groups[1].Value)?.Video.Subtitles.GetValueOrDefault(m.Groups[2].Value) is { } vtt)
+            File(resp, vtt, "text/vtt");
+        else if ((m = Regex.Match(path, @"^/@[\w.-]+/(?:video|photo)/(\d+)$")).Success && FindVideo(m.Groups[1].Value) is { } video)
+            Page(resp, new Dictionary<string, object> { ["webapp.video-detail"] = new { statusMsg = "", itemInfo = new { itemStruct = ItemNode(video.Video, video.Drama) } } });
+        else if ((m = Regex.Match(path, @"^/@([\w.-]+)$")).Success
+                 && _catalog.Profiles.FirstOrDefault(p => p.Handle == m.Groups[1].Value) is { } user)
+            Page(resp, new Dictionary<string, object> { ["webapp.user-detail"] = new { userInfo = new { user = new { secUid = user.SecUid, uniqueId = user.Handle, nickname = user.Nickname } } } });
+        else if ((m = Regex.Match(path, @"^/shortdrama/episode/(\d+)$")).Success && FindDrama(m.Groups[1].Value) != null)
+            Page(resp, new { });
+        else
+            resp.StatusCode = 404;
+    }
+
+    private CatalogDrama? FindDrama(string? id) => _catalog.Dramas.FirstOrDefault(d => d.Id == id);
+
+    private (CatalogVideo Video, CatalogDrama? Drama)? FindVideo(string? id)
+    {
+        foreach (var d in _catalog.Dramas)
+            if (d.Episodes.FirstOrDefault(e => e.Id == id) is { } e) return (e, d);
+        return _catalog.Videos.FirstOrDefault(v => v.Id == id) is { } v ? (v, null) : null;
+    }
+
+    private (List<T> Items, bool HasMore, string Cursor) Page<T>(List<T> all, NameValueCollection q)
+    {
+        int.TryParse(q["cursor"], out var from);
+        var count = int.TryParse(q["count"], out var c) && c > 0 ? Math.Min(c, _catalog.PageSize) : _catalog.PageSize;
+        var items = all.Skip(from).Take(count).ToList();
+        return (items, from + items.Count < all.Count, (from + items.Count).ToString());
+    }
+
+    private void DramaList(HttpListenerResponse resp, List<CatalogDrama> all, NameValueCollection q)
+    {
+        var (items, more, next) = Page(all, q);
+        Json(resp, new { statusCode = 0, hasMore = more, cursor = next, dramaList = items.Select(DramaNode) });
+    }
+
+    private object DramaNode(CatalogDrama d) => new
+    {
+        dramaID = d.Id, dramaName = d.Name, numVideos = d.Episodes.Count, numWatched = d.NumWatched,
+        createTime = d.CreateTime, description = d.Description, isLimitedFree = d.IsLimitedFree, language = d.Language,
+        cover = d.CoverFile == null ? null : new { urlList = new[] { $"{Origin}/cover/{d.Id}.jpg" } },
+    };
+
+    private object ItemNode(CatalogVideo v, CatalogDrama? d) => new
+    {
+        id = v.Id, desc = v.Desc, createTime = v.CreateTime, author = new { uniqueId = v.Author },
+        drama = d == null ? null : new { dramaID = d.Id, episode = d.Episodes.IndexOf(v) + 1 },
+        video = new
+        {
+            formats = v.Formats.Select(f => new { id = f.Id, url = $"{Origin}/media/{v.Id}/{f.Id}", width = f.Width, height = f.Height, vcodec = f.VCodec }),
+            subtitles = v.Subtitles.Keys.Select(lang => new { language = lang, url = $"{Origin}/subtitle/{v.Id}/{lang}" }),
+        },
+    };
+
+    private static void Json(HttpListenerResponse resp, object body)
+        => Write(resp, JsonSerializer.SerializeToUtf8Bytes(body), "application/json");
+
+    /// <summary>An HTML page carrying its data the way TikTok's pages do.</summary>
+    private static void Page(HttpListenerResponse resp, object scope)
+    {
+        var data = JsonSerializer.Serialize(new Dictionary<string, object> { ["__DEFAULT_SCOPE__"] = scope });
+        Write(resp, Encoding.UTF8.GetBytes(
+            $"<!DOCTYPE html><html><body><script id=\"__UNIVERSAL_DATA_FOR_REHYDRATION__\" type=\"application/json\">{data}</script></body></html>"),
+            "text/html; charset=utf-8");
+    }
+
+    private static void File(HttpListenerResponse resp, string path, string type)
+        => Write(resp, System.IO.File.ReadAllBytes(path), type);
+
+    private static void Write(HttpListenerResponse resp, byte[] bytes, string type)
+    {
+        resp.ContentType = type;
+        resp.ContentLength64 = bytes.Length;
+        resp.OutputStream.Write(bytes);
+    }
+}
