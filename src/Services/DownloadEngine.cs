@@ -6,8 +6,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Threading;
 using DaltaNex.Models;
 
 namespace DaltaNex.Services;
@@ -23,7 +21,10 @@ namespace DaltaNex.Services;
 /// </summary>
 public sealed class DownloadEngine
 {
-    private readonly Dispatcher _dispatcher;
+    /// <summary>Where the queue's state changes run: the context the engine was created on.
+    /// Null (no context) runs them inline, one at a time.</summary>
+    private readonly SynchronizationContext? _context;
+    private readonly object _inline = new();
     private int _running;
     private int _maxConcurrent = 4;
     private int _maxSeries = 2;
@@ -70,14 +71,19 @@ public sealed class DownloadEngine
 
     public DownloadEngine()
     {
-        _dispatcher = Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
+        _context = SynchronizationContext.Current;
         OutputRoot = DefaultOutputRoot;
 
-        // Once at launch and once on exit. Covers a process killed mid-preview
-        // that never returned down the exit path.
+        // Once at launch (the engine's owner sweeps again at shutdown). Covers a process killed
+        // mid-preview that never returned down the exit path.
         _ = Task.Run(() => Maintenance.SweepPreviews());
-        if (Application.Current is { } app)
-            app.Exit += (_, _) => Maintenance.SweepPreviews();
+    }
+
+    /// <summary>Runs <paramref name="action"/> on the engine's context, or inline when it has none.</summary>
+    private void Post(Action action)
+    {
+        if (_context == null) { lock (_inline) action(); }
+        else _context.Post(_ => action(), null);
     }
 
     public static string DefaultOutputRoot
@@ -418,9 +424,9 @@ public sealed class DownloadEngine
         Licensing.GateResult r;
         try { r = await DownloadGate!(dramaId); }
         catch { r = new Licensing.GateResult(false, false, "offline", 0, 2); }
-        // The job lists and _entitled are changed only on the dispatcher thread, so the result is
+        // The job lists and _entitled are changed only on the engine's context, so the result is
         // applied there.
-        _dispatcher.BeginInvoke(() =>
+        Post(() =>
         {
             _gateChecking.Remove(dramaId);
             var waiting = Jobs.Where(j => j.DramaId == dramaId && j.Kind == JobKind.Episode
@@ -485,8 +491,9 @@ public sealed class DownloadEngine
 
     private void Pump()
     {
-        if (_dispatcher.CheckAccess()) PumpCore();
-        else _dispatcher.BeginInvoke(PumpCore);
+        // Already on the engine's context: run now, as before.
+        if (_context != null && SynchronizationContext.Current == _context) PumpCore();
+        else Post(PumpCore);
     }
 
     private void PumpCore()
@@ -512,8 +519,8 @@ public sealed class DownloadEngine
                                                     : perSeries.Count < _maxSeries));
             if (next == null) break;
 
-            // Counted here on the dispatcher thread and given back only in JobFinished, also on
-            // the dispatcher, so _running is never touched from two threads.
+            // Counted here on the engine's context and given back only in JobFinished, also on
+            // it, so _running is never touched from two threads.
             _running++;
             next.Status = DownloadStatus.Downloading;
             next.StatusText = "Starting…";
@@ -611,7 +618,7 @@ public sealed class DownloadEngine
 
     private void JobFinished()
     {
-        _dispatcher.BeginInvoke(() =>
+        Post(() =>
         {
             // Kept from going below zero even if finishes outnumber starts.
             _running = Math.Max(0, _running - 1);

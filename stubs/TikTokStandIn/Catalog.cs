@@ -57,6 +57,8 @@ public sealed class CatalogFormat
     public int Height { get; set; }
     /// <summary>"h264" or "h265".</summary>
     public string VCodec { get; set; } = "h264";
+    /// <summary>How fast the media is sent; 0 for as fast as it goes.</summary>
+    public int BytesPerSecond { get; set; }
 }
 
 /// <summary>A creator and the dramas on their profile, newest first.</summary>

@@ -112,7 +112,7 @@ public sealed class TikTokServer : IDisposable
             File(resp, cover, "image/jpeg");
         else if ((m = Regex.Match(path, @"^/media/(\d+)/([\w.-]+)$")).Success
                  && FindVideo(m.Groups[1].Value)?.Video.Formats.FirstOrDefault(f => f.Id == m.Groups[2].Value) is { } format)
-            File(resp, format.File, "video/mp4");
+            Media(resp, format);
         else if ((m = Regex.Match(path, @"^/subtitle/(\d+)/([\w-]+)$")).Success
                  && FindVideo(m.Groups[1].Value)?.Video.Subtitles.GetValueOrDefault(m.Groups[2].Value) is { } vtt)
             File(resp, vtt, "text/vtt");
@@ -178,6 +178,22 @@ public sealed class TikTokServer : IDisposable
         Write(resp, Encoding.UTF8.GetBytes(
             $"<!DOCTYPE html><html><body><script id=\"__UNIVERSAL_DATA_FOR_REHYDRATION__\" type=\"application/json\">{data}</script></body></html>"),
             "text/html; charset=utf-8");
+    }
+
+    /// <summary>A format's media file, sent at its <see cref="CatalogFormat.BytesPerSecond"/>.</summary>
+    private static void Media(HttpListenerResponse resp, CatalogFormat format)
+    {
+        if (format.BytesPerSecond <= 0) { File(resp, format.File, "video/mp4"); return; }
+        var bytes = System.IO.File.ReadAllBytes(format.File);
+        resp.ContentType = "video/mp4";
+        resp.ContentLength64 = bytes.Length;
+        var chunk = Math.Max(1, format.BytesPerSecond / 10);
+        for (var at = 0; at < bytes.Length; at += chunk)
+        {
+            resp.OutputStream.Write(bytes, at, Math.Min(chunk, bytes.Length - at));
+            resp.OutputStream.Flush();
+            Thread.Sleep(100);
+        }
     }
 
     private static void File(HttpListenerResponse resp, string path, string type)
