@@ -48,10 +48,12 @@ public static class MediaTools
     }
 
     /// <summary>
-    /// Runs the tool to the end and returns its exit code and both outputs. Cancelling kills
-    /// the whole process tree and throws <see cref="OperationCanceledException"/>.
+    /// Runs the tool to the end and returns its exit code and both outputs; each stdout line is
+    /// also handed to <paramref name="onLine"/> as it comes. Cancelling kills the whole process
+    /// tree and throws <see cref="OperationCanceledException"/>.
     /// </summary>
-    public static async Task<(int ExitCode, string StdOut, string StdErr)> RunAsync(ProcessStartInfo psi, CancellationToken ct)
+    public static async Task<(int ExitCode, string StdOut, string StdErr)> RunAsync(
+        ProcessStartInfo psi, CancellationToken ct, Action<string>? onLine = null)
     {
         try
         {
@@ -60,7 +62,7 @@ public static class MediaTools
             ChildProcessJob.Start(proc);
             try { proc.StandardInput.Close(); } catch { }
             // Both pipes are drained at once, so neither can fill up and stall the tool.
-            var outTask = proc.StandardOutput.ReadToEndAsync(CancellationToken.None);
+            var outTask = ReadLinesAsync(proc.StandardOutput, onLine);
             var errTask = proc.StandardError.ReadToEndAsync(CancellationToken.None);
             using (ct.Register(() =>
             {
@@ -74,6 +76,17 @@ public static class MediaTools
             return (proc.ExitCode, stdout, stderr);
         }
         finally { EndRunTemp(psi); }
+    }
+
+    private static async Task<string> ReadLinesAsync(StreamReader reader, Action<string>? onLine)
+    {
+        var all = new StringBuilder();
+        while (await reader.ReadLineAsync() is { } line)
+        {
+            all.Append(line).Append('\n');
+            onLine?.Invoke(line);
+        }
+        return all.ToString();
     }
 
     /// <summary>
