@@ -137,10 +137,4 @@ public class LibraryTests(StandIns tiktok)
         outcome = await LibraryRepair.RunAsync(LibraryService.Scan(engine.OutputRoot)[0], new Resolver(tiktok.Page), engine, null);
         Assert.Equal(("Moonlit Vows is complete — all 3 episodes are here.", 0), (outcome.Message, outcome.Requeued));
     }
-
-    /// <summary>Collects reports as they are made, unlike Progress&lt;T&gt;, which posts them.</summary>
-    private sealed class SyncProgress<T>(List<T> into) : IProgress<T>
-    {
-        public void Report(T value) { lock (into) into.Add(value); }
-    }
 }

@@ -26,3 +26,9 @@ internal static class TestData
         return dir;
     }
 }
+
+/// <summary>Collects reports as they are made, unlike Progress&lt;T&gt;, which posts them.</summary>
+internal sealed class SyncProgress<T>(List<T> into) : IProgress<T>
+{
+    public void Report(T value) { lock (into) into.Add(value); }
+}

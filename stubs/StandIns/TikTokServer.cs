@@ -3,7 +3,6 @@
 // stand-in call. The engine reaches it through TSD_TIKTOK_ORIGIN (TikTokUrls.ForRequest).
 using System.Collections.Specialized;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -11,55 +10,14 @@ using System.Text.RegularExpressions;
 namespace DaltaNex.Stubs;
 
 /// <summary>The TikTok stand-in server.</summary>
-public sealed class TikTokServer : IDisposable
+public sealed class TikTokServer(Catalog catalog) : LoopbackServer
 {
-    private readonly HttpListener _listener = new();
-    private readonly Catalog _catalog;
+    private readonly Catalog _catalog = catalog;
 
-    /// <summary>Where it listens, e.g. "http://127.0.0.1:40123".</summary>
-    public string Origin { get; }
-
-    /// <summary>Paths asked for, in order, for tests that check what was called.</summary>
-    public List<string> Requests { get; } = new();
-
-    /// <summary>Starts serving <paramref name="catalog"/> on a free loopback port.</summary>
-    public TikTokServer(Catalog catalog)
-    {
-        _catalog = catalog;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Origin = $"http://{IPAddress.Loopback}:{port}";
-        _listener.Prefixes.Add(Origin + "/");
-        _listener.Start();
-        _ = Task.Run(LoopAsync);
-    }
-
-    /// <summary>Stops serving.</summary>
-    public void Dispose() => _listener.Close();
-
-    private async Task LoopAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); }
-            catch { return; }
-            _ = Task.Run(() =>
-            {
-                try { Route(ctx.Request, ctx.Response); }
-                catch { ctx.Response.StatusCode = 500; }
-                finally { try { ctx.Response.Close(); } catch { } }
-            });
-        }
-    }
-
-    private void Route(HttpListenerRequest req, HttpListenerResponse resp)
+    protected override void Route(HttpListenerRequest req, HttpListenerResponse resp)
     {
         var path = req.Url!.AbsolutePath;
         var q = req.QueryString;
-        lock (Requests) Requests.Add(req.Url.PathAndQuery);
         var signedIn = req.Cookies["sessionid"] is { Value.Length: > 0 };
 
         if (_catalog.Redirects.TryGetValue(path, out var target))
@@ -168,9 +126,6 @@ public sealed class TikTokServer : IDisposable
         },
     };
 
-    private static void Json(HttpListenerResponse resp, object body)
-        => Write(resp, JsonSerializer.SerializeToUtf8Bytes(body), "application/json");
-
     /// <summary>An HTML page carrying its data the way TikTok's pages do.</summary>
     private static void Page(HttpListenerResponse resp, object scope)
     {
@@ -198,11 +153,4 @@ public sealed class TikTokServer : IDisposable
 
     private static void File(HttpListenerResponse resp, string path, string type)
         => Write(resp, System.IO.File.ReadAllBytes(path), type);
-
-    private static void Write(HttpListenerResponse resp, byte[] bytes, string type)
-    {
-        resp.ContentType = type;
-        resp.ContentLength64 = bytes.Length;
-        resp.OutputStream.Write(bytes);
-    }
 }
