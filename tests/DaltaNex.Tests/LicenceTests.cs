@@ -131,13 +131,13 @@ public sealed class LicenceTests : IDisposable
 
         public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
 
-        /// <summary>Runs <paramref name="work"/> on this thread.</summary>
+        /// <summary>Runs <paramref name="work"/> on this thread, and then what it posted meanwhile.</summary>
         public Task Run(Func<Task> work)
         {
             var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             Post(async _ =>
             {
-                try { await work(); done.SetResult(); }
+                try { await work(); Post(_ => done.SetResult(), null); }
                 catch (Exception ex) { done.SetException(ex); }
             }, null);
             return done.Task;
