@@ -186,6 +186,7 @@ public sealed class Resolver
         "&language=en&region=US&priority_region=US&os=windows&cookie_enabled=true&screen_width=1920&screen_height=1080" +
         "&browser_language=en-US&browser_platform=Win32&browser_name=Mozilla&browser_version=5.0&browser_online=true" +
         "&app_language=en&webcast_language=en&tz_name=America/New_York&itemId=" + Uri.EscapeDataString(itemId);
+
     /// Parse item/detail JSON, returning the first dramaID field anywhere structurally (number or string form).
     public static string? ExtractDramaId(string body)
     {
@@ -232,4 +233,5 @@ public sealed class Resolver
                 break;
         }
         return null;
-    }}
+    }
+}

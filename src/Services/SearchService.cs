@@ -105,6 +105,7 @@ public sealed class SearchService
         }
         catch { return (0, false, null); }
     }
+
     internal static long ReadLong(JsonElement obj, string prop)
     {
         if (!obj.TryGetProperty(prop, out var v)) return 0;
@@ -115,4 +116,5 @@ public sealed class SearchService
             JsonValueKind.Number => v.TryGetInt64(out var b) ? b : 0,
             _ => 0,
         };
-    }}
+    }
+}
