@@ -83,7 +83,7 @@ public sealed class StandIns : IDisposable
         // comment that carries it past that size.
         File.WriteAllText(ytdlp, $"#!/bin/sh\nexec \"{dotnet}\" \"{Path.Combine(AppContext.BaseDirectory, "yt-dlp.dll")}\" \"$@\"\n#"
                                  + new string(' ', 1_000_000) + "\n");
-        File.SetUnixFileMode(ytdlp, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(ytdlp, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 
     /// <summary>The id of episode <paramref name="number"/> of a catalog drama.</summary>
