@@ -163,7 +163,6 @@ public static class LibraryService
         var output = Path.Combine(folder, SafeNames.Component(series.Name, 120) + MergedSuffix);
         var partial = Path.ChangeExtension(output, ".part.mp4");
         var list = Path.Combine(Path.GetTempPath(), "daltanex-merge-" + Guid.NewGuid().ToString("N") + ".txt");
-        var psi = MediaTools.Psi(ffmpeg);
         var args = new List<string> { "-y", "-hide_banner", "-loglevel", "error", "-nostats", "-progress", "pipe:1" };
         if (copy)
         {
@@ -195,9 +194,11 @@ public static class LibraryService
             args.AddRange(anyAudio ? new[] { "-map", "[a]", "-c:a", "aac", "-b:a", "192k" } : new[] { "-an" });
         }
         args.AddRange(new[] { "-movflags", "+faststart", "-f", "mp4", partial });
-        foreach (var a in args) psi.ArgumentList.Add(a);
         try
         {
+            // Made only now, so nothing before the run can leave its temp folder behind.
+            var psi = MediaTools.Psi(ffmpeg);
+            foreach (var a in args) psi.ArgumentList.Add(a);
             var (code, _, err) = await MediaTools.RunAsync(psi, ct, line => ReportTime(line, total, progress));
             if (code != 0 || !File.Exists(partial))
                 throw new InvalidOperationException("Merge failed: " + LastLine(err));
