@@ -62,8 +62,7 @@ public class DownloadEngineTests(StandIns tiktok)
         await Until(() => job.Progress > 0);
 
         engine.Cancel(job);
-        await Until(() => job.Status == DownloadStatus.Canceled);
-        Assert.Equal("Canceled", job.StatusText);
+        await Until(() => job.Status == DownloadStatus.Canceled && job.StatusText == "Canceled");
         Assert.Equal("CANCELED", engine.Groups[0].StatusText);
         Assert.DoesNotContain(Directory.GetDirectories("/proc"), p =>
         {
@@ -79,7 +78,7 @@ public class DownloadEngineTests(StandIns tiktok)
         const string missing = "7480000000000000001";
         var job = Job(B, "Ocean Heart", 3, missing);
         engine.Enqueue(job);
-        await Until(() => job.Status == DownloadStatus.Error);
+        await Until(() => job.Status == DownloadStatus.Error && job.StatusText.StartsWith("ERROR"));
         Assert.Equal($"ERROR: [TikTok] {missing}: Video not available", job.StatusText);
         Assert.True(engine.Groups[0].CanRetry);
 
@@ -129,7 +128,7 @@ public class DownloadEngineTests(StandIns tiktok)
         };
         var jobs = new[] { Job(A, "Moonlit Vows", 1), Job(A, "Moonlit Vows", 2) };
         foreach (var j in jobs) engine.Enqueue(j);
-        await Until(() => jobs.All(j => j.Status == DownloadStatus.Error));
+        await Until(() => blocked.Count > 0);
 
         Assert.All(jobs, j => Assert.True(j.BlockedByLicence));
         Assert.All(jobs, j => Assert.Equal("Free daily limit reached", j.StatusText));

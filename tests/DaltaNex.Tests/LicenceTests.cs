@@ -80,7 +80,7 @@ public sealed class LicenceTests : IDisposable
         engine.DramaBlocked += (_, _, r) => blocked.Add(r);
         var jobs = new[] { 1, 2 }.Select(n => new DownloadJob { DramaId = A, DramaName = "Moonlit Vows", Number = n, EpisodeId = EpisodeId(A, n) }).ToArray();
         foreach (var j in jobs) engine.Enqueue(j);
-        await DownloadEngineTests.Until(() => jobs.All(j => j.Status == DownloadStatus.Error));
+        await DownloadEngineTests.Until(() => blocked.Count > 0);
         Assert.All(jobs, j => Assert.True(j.BlockedByLicence));
         Assert.False(client.Status.Licensed);
         return (engine, jobs, blocked);
