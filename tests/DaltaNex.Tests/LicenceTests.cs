@@ -56,8 +56,7 @@ public sealed class LicenceTests : IDisposable
         var (engine, jobs, blocked) = await QueueBehindTheGate();
         Assert.All(jobs, j => Assert.Equal("Free daily limit reached", j.StatusText));
         Assert.Equal("FREE LIMIT", engine.Groups[0].StatusText);
-        var held = Assert.Single(blocked);
-        Assert.Equal(("limit", 2, 2), (held.Reason, held.FreeUsed, held.FreeLimit));
+        Assert.All(blocked, held => Assert.Equal(("limit", 2, 2), (held.Reason, held.FreeUsed, held.FreeLimit)));
     }
 
     [Fact]
@@ -66,24 +65,28 @@ public sealed class LicenceTests : IDisposable
         _server.Dispose();
         var (_, jobs, blocked) = await QueueBehindTheGate();
         Assert.All(jobs, j => Assert.Equal("Can't reach the licence server", j.StatusText));
-        Assert.Equal("offline", Assert.Single(blocked).Reason);
+        Assert.All(blocked, held => Assert.Equal("offline", held.Reason));
     }
 
-    /// <summary>Two episodes of a drama queued behind the licence client's gate, once it has refused them.</summary>
-    private static async Task<(DownloadEngine, DownloadJob[], List<GateResult>)> QueueBehindTheGate()
+    /// <summary>
+    /// Two episodes of a drama queued behind the licence client's gate, once it has refused them,
+    /// and the holds it raised (one for each check: a job queued after a refusal is checked again).
+    /// </summary>
+    private static async Task<(DownloadEngine, DownloadJob[], GateResult[])> QueueBehindTheGate()
     {
         var client = new LicenceClient();
         await client.Start();
         var engine = DownloadEngineTests.NewEngine();
         engine.DownloadGate = client.CheckDownloadAsync;
-        var blocked = new List<GateResult>();
-        engine.DramaBlocked += (_, _, r) => blocked.Add(r);
+        var blocked = new ConcurrentQueue<GateResult>();
+        engine.DramaBlocked += (_, _, r) => blocked.Enqueue(r);
         var jobs = new[] { 1, 2 }.Select(n => new DownloadJob { DramaId = A, DramaName = "Moonlit Vows", Number = n, EpisodeId = EpisodeId(A, n) }).ToArray();
         foreach (var j in jobs) engine.Enqueue(j);
-        await DownloadEngineTests.Until(() => blocked.Count > 0);
+        await DownloadEngineTests.Until(() => blocked.Count > 0
+            && jobs.All(j => j.Status == DownloadStatus.Error && j.StatusText != "Checking licence…"));
         Assert.All(jobs, j => Assert.True(j.BlockedByLicence));
         Assert.False(client.Status.Licensed);
-        return (engine, jobs, blocked);
+        return (engine, jobs, blocked.ToArray());
     }
 
     [Fact]
