@@ -19,6 +19,9 @@ public sealed class DownloadJob : INotifyPropertyChanged
     /// </summary>
     internal CancellationTokenSource? Cts;
 
+    /// <summary>Set when a pause stopped the running job, so it ends paused rather than cancelled.</summary>
+    internal bool PauseAsked;
+
     public required string DramaId { get; init; }
     public required string DramaName { get; init; }
     public required int Number { get; init; }

@@ -25,6 +25,17 @@ public sealed class Settings
     public string BrowseShelf { get; set; } = "All";
     /// <summary>Last region chip: "auto" | "od:US" | "od:UK" | ….</summary>
     public string BrowseRegion { get; set; } = "auto";
+
+    /// <summary>Episodes come with their subtitles.</summary>
+    public bool Subtitles { get; set; }
+    /// <summary>A drama's episodes are joined into one file once all are in.</summary>
+    public bool MergeWhenDone { get; set; }
+    /// <summary>The episodes go once their merge checked out.</summary>
+    public bool DeleteAfterMerge { get; set; }
+    /// <summary>An H.264 copy of each episode is made once the drama is in.</summary>
+    public bool H264Copy { get; set; }
+    /// <summary>A file already there is downloaded again instead of kept.</summary>
+    public bool Overwrite { get; set; }
 }
 
 public static class AppSettings
@@ -33,7 +44,7 @@ public static class AppSettings
     /// Placed in the data folder beside cookies.json; initialised once when the class is first
     /// used.
     /// </summary>
-    private static readonly string PathFile =
+    internal static readonly string PathFile =
         Path.Combine(CookieStore.DataDir, "settings.json");
 
     public static Settings Current { get; } = Load();
@@ -68,6 +79,11 @@ public static class AppSettings
         Current.PreferredCodec = "hevc";
         Current.BrowseShelf = "All";
         Current.BrowseRegion = "auto";
+        Current.Subtitles = false;
+        Current.MergeWhenDone = false;
+        Current.DeleteAfterMerge = false;
+        Current.H264Copy = false;
+        Current.Overwrite = false;
         // The file is deleted rather than rewritten; the next load with no file yields the same
         // defaults.
         try { if (File.Exists(PathFile)) File.Delete(PathFile); } catch { }

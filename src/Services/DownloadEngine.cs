@@ -66,6 +66,21 @@ public sealed class DownloadEngine
 
     public string OutputRoot { get; set; }
 
+    /// <summary>Whether an episode file already there is downloaded again instead of kept.</summary>
+    public bool Overwrite { get; set; }
+
+    /// <summary>Whether a drama's episodes are joined into one file once they are all in.</summary>
+    public bool MergeWhenDone { get; set; }
+
+    /// <summary>Whether the episodes go once their merge checked out (with <see cref="MergeWhenDone"/>).</summary>
+    public bool DeleteAfterMerge { get; set; }
+
+    /// <summary>Whether an H.264 copy of each episode is made once the drama is in.</summary>
+    public bool H264Copy { get; set; }
+
+    // Each drama's episodes already given their end-of-drama task, by count.
+    private readonly Dictionary<DownloadGroup, int> _finished = new();
+
     public ObservableCollection<DownloadJob> Jobs { get; } = new();
     public ObservableCollection<DownloadGroup> Groups { get; } = new();
 
@@ -147,6 +162,43 @@ public sealed class DownloadEngine
 
     public bool HasPaused => Jobs.Any(j => j.Status == DownloadStatus.Paused);
 
+    /// <summary>
+    /// Holds a job: a waiting or licence-held one at once, a running one once its tool has
+    /// stopped. It keeps its place and goes on after <see cref="Resume"/>.
+    /// </summary>
+    public void Pause(DownloadJob job)
+    {
+        if (job.Kind != JobKind.Episode) return;
+        if (job.Status == DownloadStatus.Queued || IsLicenceBlocked(job))
+        {
+            job.BlockedByLicence = false;
+            job.Status = DownloadStatus.Paused;
+            job.StatusText = "Paused";
+        }
+        else if (job.IsActive)
+        {
+            job.PauseAsked = true;
+            try { job.Cts?.Cancel(); } catch { }
+        }
+    }
+
+    /// <summary>A paused job goes back in the queue.</summary>
+    public void Resume(DownloadJob job)
+    {
+        if (job.Status != DownloadStatus.Paused) return;
+        job.Status = DownloadStatus.Queued;
+        job.StatusText = "Queued";
+        Pump();
+    }
+
+    /// <summary>Stops a drama's jobs and takes the drama out of the queue.</summary>
+    public void RemoveGroup(DownloadGroup group)
+    {
+        CancelGroup(group);
+        foreach (var j in group.Jobs) Jobs.Remove(j);
+        Groups.Remove(group);
+    }
+
     public void RemovePaused()
     {
         // Goes backwards so removing an item doesn't shift the items still to be visited.
@@ -157,6 +209,7 @@ public sealed class DownloadEngine
 
     public void Cancel(DownloadJob job)
     {
+        job.PauseAsked = false;
         // A job that hasn't started, or is held by the licence, is marked Canceled at once; a
         // running job only has its token cancelled and RunJobAsync sets the final status.
         if (job.Status is DownloadStatus.Queued or DownloadStatus.Paused || IsLicenceBlocked(job))
@@ -348,6 +401,39 @@ public sealed class DownloadEngine
         if (clipOnly)
             args.AddRange(new[] { "--download-sections", $"*0-{PreviewSeconds}" });
         return args;
+    }
+
+    /// <summary>
+    /// Downloads a whole episode to <paramref name="target"/> for the player, which plays the file
+    /// as it grows: the best single muxed format, written in place (no .part), with its captions
+    /// beside it. <paramref name="progress"/> hears the share done (0 to 1) and the expected size.
+    /// </summary>
+    public async Task WatchAsync(string episodeId, string target, Action<double, long>? progress, CancellationToken ct)
+    {
+        if (!DownloadJob.IsValidId(episodeId))
+            throw new InvalidOperationException("This episode has no valid id.");
+        var ytdlp = ToolLocator.YtDlpPath
+                    ?? throw new InvalidOperationException("yt-dlp.exe not found — add it in Settings.");
+        using var cookies = CookieStore.ForTool();
+        var psi = MediaTools.Psi(ytdlp);
+        foreach (var a in new[] { "--ignore-config", "--no-plugin-dirs", "https://www.tiktok.com/@_/video/" + episodeId,
+                                  "--no-playlist", "--newline", "--no-color", "--no-warnings", "--no-part", "--force-overwrites",
+                                  "-S", "res,br", "-f", "b", "-o", target, "--write-subs", "--sub-langs", "all",
+                                  "--progress-template", $"download:{ProgTag} %(progress.downloaded_bytes)s|%(progress.total_bytes)s|%(progress.total_bytes_estimate)s|%(progress.speed)s|%(progress.eta)s" })
+            psi.ArgumentList.Add(a);
+        if (cookies != null) { psi.ArgumentList.Add("--cookies"); psi.ArgumentList.Add(cookies.Path); }
+        if (ToolLocator.FfmpegDir is { } ffmpegDir) { psi.ArgumentList.Add("--ffmpeg-location"); psi.ArgumentList.Add(ffmpegDir); }
+        var (code, _, err) = await MediaTools.RunAsync(psi, ct, line =>
+        {
+            if (progress == null || !line.StartsWith(ProgTag, StringComparison.Ordinal)) return;
+            var parts = line[ProgTag.Length..].Trim().Split('|');
+            if (parts.Length < 3) return;
+            var total = ParseLong(parts[1]) is > 0 and var exact ? exact : ParseLong(parts[2]);
+            if (total > 0) progress(Math.Clamp(ParseLong(parts[0]) / (double)total, 0, 1), total);
+        });
+        if (code != 0 || !File.Exists(target))
+            throw new InvalidOperationException(ExtractError(err, err, code, null));
+        progress?.Invoke(1, new FileInfo(target).Length);
     }
 
     /// <summary>
@@ -616,13 +702,52 @@ public sealed class DownloadEngine
         }
     }
 
-    private void JobFinished()
+    private void JobFinished(DownloadJob job)
     {
         Post(() =>
         {
             // Kept from going below zero even if finishes outnumber starts.
             _running = Math.Max(0, _running - 1);
+            FinishDrama(job);
             PumpCore();
+        });
+    }
+
+    /// <summary>
+    /// A drama whose episodes are all in gets what the options ask for, once for those episodes:
+    /// H.264 copies, then the merge, then the episodes' removal once the merge checked out.
+    /// </summary>
+    private void FinishDrama(DownloadJob finished)
+    {
+        if (!MergeWhenDone && !H264Copy) return;
+        var group = Groups.FirstOrDefault(g => g.Jobs.Contains(finished));
+        var episodes = group?.Jobs.Where(j => j.Kind == JobKind.Episode).ToList();
+        if (group == null || episodes!.Any(j => j.Status != DownloadStatus.Done)
+            || (_finished.TryGetValue(group, out var seen) && seen >= episodes!.Count)) return;
+        _finished[group] = episodes!.Count;
+        var folder = finished.OutputPath;
+        if (folder == null || ToolLocator.FfmpegPath == null) return;
+        bool merge = MergeWhenDone, delete = DeleteAfterMerge, h264 = H264Copy;
+        EnqueueLibraryTask(new DownloadJob
+        {
+            DramaId = group.DramaId, DramaName = group.Name, Number = 0, CoverUrl = group.CoverUrl, OutputPath = folder,
+            EpisodeId = merge ? nameof(JobKind.Merge) : nameof(JobKind.Convert), Kind = merge ? JobKind.Merge : JobKind.Convert,
+        }, async (log, percent, ct) =>
+        {
+            var series = LibraryService.Scan(Path.GetDirectoryName(folder)!).FirstOrDefault(s => s.FolderPath == folder)
+                         ?? throw new InvalidOperationException("The drama's folder is gone.");
+            var said = new List<string>();
+            if (h264) said.Add(await LibraryService.ConvertToH264Async(series, "quality", "auto", log, ct, percent));
+            if (merge)
+            {
+                said.Add(await LibraryService.MergeAsync(series, log, ct, progress: percent));
+                if (delete)
+                {
+                    var removed = LibraryService.DeleteEpisodes(series);
+                    said.Add(removed == 1 ? "1 episode removed" : $"{removed} episodes removed");
+                }
+            }
+            return string.Join(" · ", said);
         });
     }
 
@@ -700,8 +825,7 @@ public sealed class DownloadEngine
             // failed.
             if (cts.IsCancellationRequested || (proc.ExitCode != 0 && ChildProcessJob.Ending))
             {
-                job.Status = DownloadStatus.Canceled;
-                job.StatusText = "Canceled";
+                EndCanceled(job);
                 return;
             }
 
@@ -728,11 +852,7 @@ public sealed class DownloadEngine
         {
             // Anything thrown after a cancel, such as a broken pipe or killed process, is shown as
             // Canceled instead of as an error.
-            if (cts.IsCancellationRequested)
-            {
-                job.Status = DownloadStatus.Canceled;
-                job.StatusText = "Canceled";
-            }
+            if (cts.IsCancellationRequested) EndCanceled(job);
             else
             {
                 job.Status = DownloadStatus.Error;
@@ -746,8 +866,17 @@ public sealed class DownloadEngine
             cts.Dispose();
             // Always runs, so the slot is freed and the next queued job can start whatever
             // happened.
-            JobFinished();
+            JobFinished(job);
         }
+    }
+
+    /// <summary>A stopped job ends paused when a pause stopped it, else cancelled.</summary>
+    private static void EndCanceled(DownloadJob job)
+    {
+        var paused = job.PauseAsked;
+        job.PauseAsked = false;
+        job.Status = paused ? DownloadStatus.Paused : DownloadStatus.Canceled;
+        job.StatusText = paused ? "Paused" : "Canceled";
     }
 
     private static readonly HttpClient CoverHttp = new() { Timeout = TimeSpan.FromSeconds(30) };
@@ -922,6 +1051,8 @@ public sealed class DownloadEngine
         }
 
         if (cookiesFile != null) { args.Add("--cookies"); args.Add(cookiesFile); }
+
+        if (Overwrite) args.Add("--force-overwrites");
 
         // TikTok's DASH variants are separate video-only and audio-only streams;
         // yt-dlp can only merge them when ffmpeg is present.

@@ -293,6 +293,29 @@ public static class LibraryService
     public static int H264Count(string folder) => ListEpisodeFiles(Path.Combine(folder, H264Folder)).Count;
 
     /// <summary>
+    /// Removes the series' episode files once they are merged (to the Recycle Bin on Windows); how
+    /// many went. The merged file, the cover and the H.264 copies stay.
+    /// </summary>
+    public static int DeleteEpisodes(LibrarySeries series)
+    {
+        var removed = 0;
+        foreach (var episode in ListEpisodeFiles(series.FolderPath))
+        {
+            try
+            {
+                if (OperatingSystem.IsWindows())
+                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(episode.Path,
+                        Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+                else
+                    File.Delete(episode.Path);
+                if (!File.Exists(episode.Path)) removed++;
+            }
+            catch { /* a file in use stays */ }
+        }
+        return removed;
+    }
+
+    /// <summary>
     /// Removes the drama's folder: to the Recycle Bin on Windows, deleted elsewhere. False when
     /// it couldn't be removed (a file open or playing).
     /// </summary>

@@ -90,6 +90,7 @@ public sealed class SearchService
                     {
                         DramaId = id, Name = name.Length > 0 ? name : "Drama " + id, NumVideos = numVideos,
                         NumWatched = numWatched, Description = desc, IsLimitedFree = limited,
+                        CreateTime = ReadLong(d, "createTime"), Language = d.TryGetProperty("language", out var lg) ? lg.GetString() ?? "" : "",
                         CoverUrl = SearchService.PickCover(d),
                     });
                 }

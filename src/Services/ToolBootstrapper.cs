@@ -137,11 +137,22 @@ public static class ToolBootstrapper
     internal static (string releases, string asset, string sums) FfmpegSource =>
         (FfmpegReleases, FfmpegAsset, FfmpegSums);
 
+    /// <summary>
+    /// The address a release request goes to: GitHub's, or the same path on the server
+    /// TSD_RELEASES_ORIGIN names when it is set.
+    /// </summary>
+    internal static string ForRequest(string url)
+    {
+        var origin = Environment.GetEnvironmentVariable("TSD_RELEASES_ORIGIN");
+        return string.IsNullOrWhiteSpace(origin) || !Uri.TryCreate(url, UriKind.Absolute, out var u) || u.Host != "github.com"
+            ? url : origin.TrimEnd('/') + u.PathAndQuery;
+    }
+
     /// <summary>The tag GitHub redirects /releases/latest to — not the API, so no quota.</summary>
     private static async Task<string?> LatestTagAsync(
         HttpClient http, string releases, CancellationToken ct)
     {
-        using var resp = await http.GetAsync(releases + "/latest",
+        using var resp = await http.GetAsync(ForRequest(releases + "/latest"),
             HttpCompletionOption.ResponseHeadersRead, ct);
         // The tag is read from the final redirected URL, e.g. ".../releases/tag/2024.01.01" gives
         // "2024.01.01". If there is no redirect to a tag, it returns null.
@@ -153,7 +164,7 @@ public static class ToolBootstrapper
     private static async Task<string> GetSmallTextAsync(
         HttpClient http, string url, CancellationToken ct)
     {
-        using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+        using var resp = await http.GetAsync(ForRequest(url), HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         // The size cap applies only when a length is sent; a chunked response is read in full.
         if (resp.Content.Headers.ContentLength > 1_000_000)
@@ -182,7 +193,7 @@ public static class ToolBootstrapper
                                              IProgress<string>? log, string name,
                                              CancellationToken ct)
     {
-        using var resp = await http.GetAsync(url,
+        using var resp = await http.GetAsync(ForRequest(url),
             HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         // If the length is unknown (-1), progress is shown in MB instead of a percentage.

@@ -31,6 +31,8 @@ public sealed class CatalogDrama
     public bool IsLimitedFree { get; set; }
     /// <summary>A JPEG file served as the cover; none when null.</summary>
     public string? CoverFile { get; set; }
+    /// <summary>The store regions it is offered in ("US", "UK", …); everywhere when empty.</summary>
+    public List<string> Regions { get; set; } = new();
     /// <summary>Episode 1 first.</summary>
     public List<CatalogVideo> Episodes { get; set; } = new();
 }
@@ -42,6 +44,8 @@ public sealed class CatalogVideo
     public string Desc { get; set; } = "";
     public long CreateTime { get; set; }
     public string Author { get; set; } = "_";
+    /// <summary>How many seconds it lasts; 0 when not said.</summary>
+    public int Duration { get; set; }
     /// <summary>The encodings offered, each a muxed media file.</summary>
     public List<CatalogFormat> Formats { get; set; } = new();
     /// <summary>Caption language to a WebVTT file.</summary>

@@ -1,6 +1,8 @@
 // Stand-in for TikTok's web servers, for tests: an HTTP server on this machine's loopback that
 // serves, from the Catalog it is handed, every path the engine, the stand-in page and the yt-dlp
-// stand-in call. The engine reaches it through TSD_TIKTOK_ORIGIN (TikTokUrls.ForRequest).
+// stand-in call: drama details, episode lists, search, the shelves (channels by views, by release,
+// by latest episode, or all, in a store region), a creator's dramas and videos, video details,
+// pages, redirects and media. The engine reaches it through TSD_TIKTOK_ORIGIN (TikTokUrls.ForRequest).
 using System.Collections.Specialized;
 using System.Net;
 using System.Text;
@@ -47,6 +49,22 @@ public sealed class TikTokServer(Catalog catalog) : LoopbackServer
                 if (!signedIn) { Json(resp, new { statusCode = 8, statusMsg = "login required" }); return; }
                 var keyword = q["keyword"] ?? "";
                 DramaList(resp, _catalog.Dramas.Where(x => x.Name.Contains(keyword, StringComparison.OrdinalIgnoreCase)).ToList(), q);
+                return;
+            case "/api/drama/channel/drama_list/":
+                var region = q["storeRegion"] ?? "";
+                var shelf = _catalog.Dramas.Where(x => x.Regions.Count == 0 || x.Regions.Contains(region));
+                DramaList(resp, (q["channelId"] switch
+                {
+                    "7" => shelf.OrderByDescending(x => x.NumWatched),
+                    "8" => shelf.OrderByDescending(x => x.CreateTime),
+                    "9" => shelf.OrderByDescending(x => x.Episodes.Select(e => e.CreateTime).Append(x.CreateTime).Max()),
+                    _ => shelf,
+                }).ToList(), q);
+                return;
+            case "/api/post/item_list/":
+                var poster = _catalog.Profiles.FirstOrDefault(p => p.SecUid == q["secUid"]);
+                var (posts, morePosts, nextPost) = Page(poster == null ? new() : _catalog.Videos.Where(v => v.Author == poster.Handle).ToList(), q);
+                Json(resp, new { statusCode = 0, hasMore = morePosts, cursor = nextPost, itemList = posts.Select(v => ItemNode(v, null)) });
                 return;
             case "/api/drama/user/drama_list/":
                 var profile = _catalog.Profiles.FirstOrDefault(p => p.SecUid == q["secUid"]);
@@ -121,6 +139,7 @@ public sealed class TikTokServer(Catalog catalog) : LoopbackServer
         drama = d == null ? null : new { dramaID = d.Id, episode = d.Episodes.IndexOf(v) + 1 },
         video = new
         {
+            duration = v.Duration,
             formats = v.Formats.Select(f => new { id = f.Id, url = $"{Origin}/media/{v.Id}/{f.Id}", width = f.Width, height = f.Height, vcodec = f.VCodec }),
             subtitles = v.Subtitles.Keys.Select(lang => new { language = lang, url = $"{Origin}/subtitle/{v.Id}/{lang}" }),
         },

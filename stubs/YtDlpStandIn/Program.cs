@@ -2,7 +2,8 @@
 // SubtitleService pass and does their work against the TikTok stand-in server that
 // TSD_TIKTOK_ORIGIN names: lists formats (-F) and captions (--list-subs), picks a format from a
 // -f chain in -S order, downloads the episode's real media to the -o template printing
-// --progress-template lines, cuts --download-sections and embeds captions with the ffmpeg in
+// --progress-template lines (in place with --no-part, over an existing file with --force-overwrites),
+// cuts --download-sections and embeds captions ("all" or listed languages) with the ffmpeg in
 // --ffmpeg-location. Errors go to stderr as "ERROR: ..." with exit code 1, as yt-dlp does.
 using System.Diagnostics;
 using System.Globalization;
@@ -84,7 +85,7 @@ internal static class YtDlp
         }
 
         var final = opts.GetValueOrDefault("-o", "%(id)s.%(ext)s").Replace("%(id)s", id).Replace("%(ext)s", "mp4");
-        if (File.Exists(final))
+        if (File.Exists(final) && !flags.Contains("--force-overwrites"))
         {
             Console.WriteLine($"[download] {final} has already been downloaded");
             return 0;
@@ -95,7 +96,9 @@ internal static class YtDlp
         Console.WriteLine($"[download] Destination: {final}");
         try
         {
-            await DownloadAsync(chosen.Url, final + ".part", opts.GetValueOrDefault("--progress-template"));
+            // --no-part writes the file in place as it comes in.
+            var writing = flags.Contains("--no-part") ? final : final + ".part";
+            await DownloadAsync(chosen.Url, writing, opts.GetValueOrDefault("--progress-template"));
             if (opts.TryGetValue("--download-sections", out var sections))
             {
                 var s = Regex.Match(sections, @"^\*(\d+)-(\d+)$");
@@ -106,11 +109,12 @@ internal static class YtDlp
                                   "-map", "0", "-c", "copy", "-f", "mp4", final);
                 File.Delete(final + ".part");
             }
-            else File.Move(final + ".part", final);
+            else if (writing != final) File.Move(writing, final, overwrite: true);
 
             if (flags.Contains("--write-subs"))
             {
                 var wanted = opts.GetValueOrDefault("--sub-langs", "").Split(',', StringSplitOptions.RemoveEmptyEntries);
+                if (wanted.Contains("all")) wanted = subs.Keys.ToArray();
                 var written = new List<(string Lang, string Path)>();
                 foreach (var lang in wanted.Where(subs.ContainsKey))
                 {

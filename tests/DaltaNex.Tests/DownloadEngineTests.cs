@@ -161,4 +161,85 @@ public class DownloadEngineTests(StandIns tiktok)
         Assert.Equal(new[] { "en" }, await SubtitleService.GetLangsAsync(EpisodeId(A, 1)));
         Assert.Empty(await SubtitleService.GetLangsAsync("7499999999999999999"));
     }
+
+    [Fact]
+    public async Task FinishedDramaGetsWhatTheOptionsAskFor()
+    {
+        // H.264 copies and a merge once both episodes are in; the episodes stay.
+        var engine = NewEngine();
+        engine.MergeWhenDone = engine.H264Copy = true;
+        engine.Enqueue(Job(A, "Moonlit Vows", 1));
+        engine.Enqueue(Job(A, "Moonlit Vows", 2));
+        var folder = Path.Combine(engine.OutputRoot, "Moonlit Vows");
+        await Until(() => engine.Jobs.Any(j => j.Kind == JobKind.Merge && j.Status == DownloadStatus.Done), 120);
+        Assert.True(File.Exists(Path.Combine(folder, "Moonlit Vows (merged).mp4")));
+        Assert.Equal(2, LibraryService.H264Count(folder));
+        Assert.Equal(2, LibraryService.ListEpisodeFiles(folder).Count);
+        Assert.StartsWith("Converted 2 episodes to H.264 · Merged 2 episodes · ", engine.Jobs.Single(j => j.Kind == JobKind.Merge).StatusText);
+
+        // Deleting after the merge leaves the merged file alone.
+        engine = NewEngine();
+        engine.MergeWhenDone = engine.DeleteAfterMerge = true;
+        engine.Enqueue(Job(B, "Ocean Heart", 1));
+        folder = Path.Combine(engine.OutputRoot, "Ocean Heart");
+        await Until(() => engine.Jobs.Any(j => j.Kind == JobKind.Merge && j.Status == DownloadStatus.Done), 120);
+        Assert.True(File.Exists(Path.Combine(folder, "Ocean Heart (merged).mp4")));
+        Assert.Empty(LibraryService.ListEpisodeFiles(folder));
+        Assert.False(Directory.Exists(Path.Combine(folder, LibraryService.H264Folder)));
+    }
+
+    [Fact]
+    public async Task OverwriteDownloadsAgainWhatIsAlreadyThere()
+    {
+        var engine = NewEngine();
+        var first = Job(C, "Moon River Bride", 1);
+        engine.Enqueue(first);
+        await Until(() => first.Status == DownloadStatus.Done);
+        var file = Path.Combine(engine.OutputRoot, "Moon River Bride", $"EP 01 - {EpisodeId(C, 1)}.mp4");
+        File.WriteAllText(file, "kept");
+
+        var kept = Job(C, "Moon River Bride", 1);
+        engine.Enqueue(kept);
+        await Until(() => kept.Status == DownloadStatus.Done);
+        Assert.Equal("kept", File.ReadAllText(file));
+
+        engine.Overwrite = true;
+        var again = Job(C, "Moon River Bride", 1);
+        engine.Enqueue(again);
+        await Until(() => again.Status == DownloadStatus.Done);
+        Assert.NotEqual("kept", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public async Task ToolStoppedAsTheAppEndsCountsAsStoppedAndComesBackPaused()
+    {
+        var engine = NewEngine();
+        var job = Job(D, "Slow Burn", 1);
+        engine.Enqueue(job);
+        await Until(() => job.Progress > 0);
+        // As the app's shutdown does: the queue is kept, then the ending is marked, then the tools stop
+        // (here by the system, as the job object does when the app goes).
+        QueueStore.Save(engine.Jobs);
+        ChildProcessJob.Ending = true;
+        try
+        {
+            foreach (var pid in Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(p => p!.All(char.IsDigit)))
+            {
+                try
+                {
+                    if (File.ReadAllText($"/proc/{pid}/cmdline").Contains(job.EpisodeId))
+                        System.Diagnostics.Process.GetProcessById(int.Parse(pid!)).Kill(entireProcessTree: true);
+                }
+                catch (Exception ex) when (ex is IOException or ArgumentException or InvalidOperationException or UnauthorizedAccessException) { }
+            }
+            await Until(() => job.Status is DownloadStatus.Canceled or DownloadStatus.Error);
+            Assert.Equal((DownloadStatus.Canceled, "Canceled"), (job.Status, job.StatusText));
+        }
+        finally { ChildProcessJob.Ending = false; }
+
+        var next = NewEngine(engine.OutputRoot);
+        foreach (var saved in QueueStore.Load()) next.RestorePaused(saved.ToJob());
+        Assert.Equal((job.EpisodeId, DownloadStatus.Paused), (next.Jobs.Single().EpisodeId, next.Jobs.Single().Status));
+        QueueStore.Clear();
+    }
 }

@@ -115,37 +115,4 @@ public sealed class LicenceTests : IDisposable
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => second);
     }
-
-    /// <summary>A thread with a context that runs posted work one at a time, as a UI thread does.</summary>
-    private sealed class UiThread : SynchronizationContext, IDisposable
-    {
-        private readonly BlockingCollection<(SendOrPostCallback Work, object? State)> _queue = new();
-        public Thread Thread { get; }
-
-        public UiThread()
-        {
-            Thread = new Thread(() =>
-            {
-                SetSynchronizationContext(this);
-                foreach (var (work, state) in _queue.GetConsumingEnumerable()) work(state);
-            }) { IsBackground = true };
-            Thread.Start();
-        }
-
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
-
-        /// <summary>Runs <paramref name="work"/> on this thread, and then what it posted meanwhile.</summary>
-        public Task Run(Func<Task> work)
-        {
-            var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            Post(async _ =>
-            {
-                try { await work(); Post(_ => done.SetResult(), null); }
-                catch (Exception ex) { done.SetException(ex); }
-            }, null);
-            return done.Task;
-        }
-
-        public void Dispose() => _queue.CompleteAdding();
-    }
 }

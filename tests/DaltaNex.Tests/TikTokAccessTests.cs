@@ -102,7 +102,6 @@ public class TikTokAccessTests(StandIns tiktok)
         Assert.NotEqual(old, CookieStore.WebViewDir);
         Assert.False(Directory.Exists(old));
         // The page works again once the sign-out is over.
-        Assert.Null(await tiktok.Page.CaptureProfileAsync());
-        Assert.True(await Resolver.IsDramaIdAsync(A, default));
+        Assert.Equal("Moonlit Vows", (await new Resolver(tiktok.Page).ResolveAsync(A)).Name);
     }
 }

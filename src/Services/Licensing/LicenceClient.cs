@@ -179,6 +179,11 @@ public sealed class LicenceClient
     private void Set(LicenceStatus status)
     {
         if (status == Status) return;
+        // What the licence let through goes with it; what the free plan let through stays.
+        if (Status.Licensed && !status.Licensed)
+            lock (_sync)
+                foreach (var id in _allowedToday.Where(kv => kv.Value.Licensed).Select(kv => kv.Key).ToList())
+                    _allowedToday.Remove(id);
         Status = status;
         if (_context == null) Changed?.Invoke(this, EventArgs.Empty);
         else _context.Post(_ => Changed?.Invoke(this, EventArgs.Empty), null);
