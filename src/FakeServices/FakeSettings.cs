@@ -22,14 +22,16 @@ public sealed class FakeDownloadOptions : IDownloadOptions
     }
 }
 
-/// <summary>The sample run's cache: the covers it drew, counted in memory.</summary>
+/// <summary>The sample run's cache: the sample's cover folder.</summary>
 public sealed class FakeAppCache : IAppCache
 {
-    private long _bytes = 3 * 1024 * 1024;
+    /// <inheritdoc/>
+    public Task<long> SizeAsync() => Task.FromResult(Directory.Exists(FakeCatalog.Covers)
+        ? Directory.EnumerateFiles(FakeCatalog.Covers).Sum(f => new FileInfo(f).Length) : 0L);
 
     /// <inheritdoc/>
-    public Task<long> SizeAsync() => Task.FromResult(_bytes);
-
-    /// <inheritdoc/>
-    public void Clear() => _bytes = 0;
+    public void Clear()
+    {
+        if (Directory.Exists(FakeCatalog.Covers)) Directory.Delete(FakeCatalog.Covers, true);
+    }
 }

@@ -42,6 +42,10 @@ internal sealed class AppRig : IDisposable
     public LibraryViewModel Library { get; private set; } = null!;
     public ICardMarks Marks { get; private set; } = null!;
     public SettingsViewModel SettingsView { get; private set; } = null!;
+    public CoverLoader Covers { get; private set; } = null!;
+    public BrowseViewModel Browse { get; private set; } = null!;
+    public LatestViewModel Latest { get; private set; } = null!;
+    public LinksViewModel Links { get; private set; } = null!;
     public List<DramaHeldEventArgs> Held { get; } = new();
 
     private AppRig() { }
@@ -73,6 +77,17 @@ internal sealed class AppRig : IDisposable
         SettingsView = new SettingsViewModel(Host.Options, Shell, Settings, Library, Host.Cache, Toasts, "1.0.0")
         {
             ResetApp = () => { Host.ResetSettings(); return Task.CompletedTask; },
+        };
+        Covers = new CoverLoader(Host.Catalog, log, 12);
+        var lists = new SavedLists(Host.ListsFolder, log);
+        Browse = new BrowseViewModel(Host.Catalog, Settings, log, null, null, Gate, lists) { SignIn = Gate.LogIn };
+        Latest = new LatestViewModel(Host.Catalog, log, null, lists) { SignIn = Gate.LogIn };
+        Links = new LinksViewModel(Host.Catalog, log, Gate)
+        {
+            DownloadAll = dramas => Downloads.DownloadAllAsync(dramas),
+            DownloadVideos = videos => Downloads.DownloadVideosAsync(videos),
+            DownloadProfile = profile => Downloads.DownloadProfileAsync(profile),
+            SignIn = Gate.LogIn,
         };
     }
 

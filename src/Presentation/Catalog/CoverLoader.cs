@@ -17,6 +17,8 @@ public sealed class CoverLoader(ICatalogService catalog, Action<string> log, int
     public async Task<string?> GetAsync(string? url, CancellationToken ct = default)
     {
         if (string.IsNullOrEmpty(url)) return null;
+        // A cover already on this PC (a downloaded drama's) is its own file.
+        if (Path.IsPathFullyQualified(url)) return File.Exists(url) ? url : null;
         var file = Path.Combine(catalog.CoverFolder, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url)))[..32] + ".img");
         if (File.Exists(file)) return file;
         Task<string?> fetch;
