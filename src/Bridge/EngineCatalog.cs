@@ -196,7 +196,9 @@ internal sealed class EngineCatalog(ITikTokPage page, Resolver resolver, Downloa
     /// <inheritdoc/>
     public async Task<DramaDetails> DetailsAsync(string dramaId, CancellationToken ct)
     {
-        var drama = await resolver.ResolveAsync(dramaId, ct);
+        Drama drama;
+        try { drama = await resolver.ResolveAsync(dramaId, ct); }
+        catch (InvalidOperationException ex) when (!CookieStore.IsLoggedIn()) { throw new SignInNeededException(ex.Message); }
         return new DramaDetails(Card(drama), drama.Episodes.Select(e => new EpisodeInfo(e.Number, e.Id)).ToList());
     }
 

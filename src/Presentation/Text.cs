@@ -28,6 +28,21 @@ public static class Units
     }
 }
 
+/// <summary>Language codes as names.</summary>
+public static class Languages
+{
+    /// <summary>"en" as "English"; a code the system doesn't know, upper-cased.</summary>
+    public static string Name(string code)
+    {
+        try
+        {
+            var name = System.Globalization.CultureInfo.GetCultureInfo(code).EnglishName;
+            return name.StartsWith("Unknown", StringComparison.Ordinal) ? code.ToUpperInvariant() : name;
+        }
+        catch (System.Globalization.CultureNotFoundException) { return code.ToUpperInvariant(); }
+    }
+}
+
 /// <summary>Paths as a line of text has room for them.</summary>
 public static class PathText
 {

@@ -12,6 +12,8 @@ public sealed class EpisodeOwnerCheck
     /// <summary>True when <paramref name="episodeId"/> is in the episode list of <paramref name="dramaId"/>.</summary>
     public async Task<bool> BelongsAsync(string dramaId, string episodeId, CancellationToken ct)
     {
+        // A video of no drama is a download of its own, and a profile's ("@handle") are its creator's.
+        if (dramaId == episodeId || dramaId.StartsWith('@')) return await VideoBelongsAsync(dramaId, episodeId, ct);
         Task<HashSet<string>> list;
         lock (_sync)
         {
@@ -26,6 +28,21 @@ public sealed class EpisodeOwnerCheck
             lock (_sync) { if (_episodes.TryGetValue(dramaId, out var held) && held == list) _episodes.Remove(dramaId); }
             return false;
         }
+    }
+
+    /// <summary>Whether a video is of no drama and, for a profile, is that creator's.</summary>
+    private static async Task<bool> VideoBelongsAsync(string owner, string videoId, CancellationToken ct)
+    {
+        var body = await Resolver.GetAsync(Resolver.ItemDetailUrl(videoId), ct);
+        try
+        {
+            using var doc = System.Text.Json.JsonDocument.Parse(body);
+            if (!doc.RootElement.TryGetProperty("itemInfo", out var info) || !info.TryGetProperty("itemStruct", out var item)
+                || Resolver.ExtractDramaId(item.GetRawText()) != null) return false;
+            return !owner.StartsWith('@') || (item.TryGetProperty("author", out var author) && author.TryGetProperty("uniqueId", out var handle)
+                                              && string.Equals(handle.GetString(), owner[1..], StringComparison.OrdinalIgnoreCase));
+        }
+        catch (System.Text.Json.JsonException) { return false; }
     }
 
     private static async Task<HashSet<string>> LoadAsync(string dramaId)

@@ -163,7 +163,7 @@ public sealed class Resolver
         => GetAsync("https://www.tiktok.com" + path + "?"
                     + string.Join("&", query.Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value))), ct);
 
-    private static async Task<string> GetAsync(string url, CancellationToken ct)
+    internal static async Task<string> GetAsync(string url, CancellationToken ct)
     {
         try
         {

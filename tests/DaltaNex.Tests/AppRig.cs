@@ -5,6 +5,7 @@ using DaltaNex.Presentation.Catalog;
 using DaltaNex.Presentation.Diagnostics;
 using DaltaNex.Presentation.Discover;
 using DaltaNex.Presentation.Downloads;
+using DaltaNex.Presentation.Drama;
 using DaltaNex.Presentation.Library;
 using DaltaNex.Presentation.Licensing;
 using DaltaNex.Presentation.Settings;
@@ -43,6 +44,7 @@ internal sealed class AppRig : IDisposable
     public ICardMarks Marks { get; private set; } = null!;
     public SettingsViewModel SettingsView { get; private set; } = null!;
     public CoverLoader Covers { get; private set; } = null!;
+    public DramaSheetViewModel Sheet { get; private set; } = null!;
     public BrowseViewModel Browse { get; private set; } = null!;
     public LatestViewModel Latest { get; private set; } = null!;
     public LinksViewModel Links { get; private set; } = null!;
@@ -74,6 +76,7 @@ internal sealed class AppRig : IDisposable
         Downloads = new DownloadsViewModel(Host.Queue, Toasts, log, Gate) { SignIn = Gate.LogIn };
         Library = new LibraryViewModel(Host.Library, Downloads, Toasts, log);
         Marks = new CardMarks(Library, Downloads);
+        Sheet = new DramaSheetViewModel(Host.Details, Host.Options, Downloads, Toasts, log) { SignIn = Gate.LogIn };
         SettingsView = new SettingsViewModel(Host.Options, Shell, Settings, Library, Host.Cache, Toasts, "1.0.0")
         {
             ResetApp = () => { Host.ResetSettings(); return Task.CompletedTask; },

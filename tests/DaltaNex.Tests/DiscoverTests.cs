@@ -18,17 +18,21 @@ public sealed class DiscoverTests
     public DiscoverTests(StandIns tiktok)
     {
         _tiktok = tiktok;
-        if (tiktok.Catalog.Dramas.All(d => d.Id != E))
+        AddExtras(tiktok);
+    }
+
+    /// <summary>Adds drama E and the creator's video to the stand-ins' catalog, once.</summary>
+    internal static void AddExtras(StandIns tiktok)
+    {
+        if (tiktok.Catalog.Dramas.Any(d => d.Id == E)) return;
+        tiktok.Catalog.Dramas.Add(new CatalogDrama
         {
-            tiktok.Catalog.Dramas.Add(new CatalogDrama
-            {
-                Id = E, Name = "Harbor Lights", NumWatched = 5_000_000, CreateTime = 1_760_000_000,
-                Episodes = { tiktok.Episode("7450000000000000001") },
-            });
-            var video = tiktok.Episode(MakersVideo);
-            video.Author = "maker";
-            tiktok.Catalog.Videos.Add(video);
-        }
+            Id = E, Name = "Harbor Lights", NumWatched = 5_000_000, CreateTime = 1_760_000_000,
+            Episodes = { tiktok.Episode("7450000000000000001") },
+        });
+        var video = tiktok.Episode(MakersVideo);
+        video.Author = "maker";
+        tiktok.Catalog.Videos.Add(video);
     }
 
     private static Task<string[]> Titles(AppRig rig, Func<CardFeed> feed) => rig.Ui.Get(() => feed().Cards.Select(c => c.Title).ToArray());

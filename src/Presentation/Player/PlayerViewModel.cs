@@ -153,15 +153,7 @@ public sealed class PlayerViewModel : Observable
     public bool HasCaptions => SubtitleShown is not null && _captions.Count > 0;
 
     /// <summary>A subtitle language's name.</summary>
-    public string LabelOf(SubtitleTrack track)
-    {
-        try
-        {
-            var culture = CultureInfo.GetCultureInfo(track.Language);
-            return culture.EnglishName.StartsWith("Unknown", StringComparison.Ordinal) ? track.Language.ToUpperInvariant() : culture.EnglishName;
-        }
-        catch (CultureNotFoundException) { return track.Language.ToUpperInvariant(); }
-    }
+    public string LabelOf(SubtitleTrack track) => Languages.Name(track.Language);
 
     /// <summary>The caption at <paramref name="at"/>; null when none shows then.</summary>
     public string? CaptionAt(TimeSpan at) => _captions.FirstOrDefault(c => c.From <= at && at < c.To)?.Text;
