@@ -8,6 +8,7 @@ using DaltaNex.Presentation.Downloads;
 using DaltaNex.Presentation.Drama;
 using DaltaNex.Presentation.Library;
 using DaltaNex.Presentation.Licensing;
+using DaltaNex.Presentation.Player;
 using DaltaNex.Presentation.Settings;
 using DaltaNex.Presentation.Shell;
 using DaltaNex.Services;
@@ -23,7 +24,7 @@ namespace DaltaNex.Tests;
 /// </summary>
 internal sealed class AppRig : IDisposable
 {
-    private readonly LicenceServerStandIn _licenceServer = new();
+    public LicenceServerStandIn LicenceServer { get; } = new();
 
     public UiThread Ui { get; } = new();
     public PaymentStandIn Store { get; } = new(new[]
@@ -49,6 +50,12 @@ internal sealed class AppRig : IDisposable
     public LatestViewModel Latest { get; private set; } = null!;
     public LinksViewModel Links { get; private set; } = null!;
     public List<DramaHeldEventArgs> Held { get; } = new();
+    public PlanViewModel Plan { get; private set; } = null!;
+    public AccountViewModel AccountView { get; private set; } = null!;
+    public PlayerViewModel Player { get; private set; } = null!;
+    public List<string> Opened { get; } = new();
+    public List<string> Copied { get; } = new();
+    public int PlansShown;
 
     private AppRig() { }
 
@@ -56,7 +63,7 @@ internal sealed class AppRig : IDisposable
     public static async Task<AppRig> StartAsync(StandIns tiktok)
     {
         var rig = new AppRig();
-        Environment.SetEnvironmentVariable("TSD_LICENCE_SERVER", rig._licenceServer.Origin);
+        Environment.SetEnvironmentVariable("TSD_LICENCE_SERVER", rig.LicenceServer.Origin);
         Environment.SetEnvironmentVariable("TSD_STORE_SERVER", rig.Store.Origin);
         await rig.Ui.Run(() => { rig.Build(tiktok); return Task.CompletedTask; });
         return rig;
@@ -73,9 +80,19 @@ internal sealed class AppRig : IDisposable
         Licence = Host.StartLicence(Ui);
         Host.DramaHeld += (_, held) => Held.Add(held);
         Gate = new SignInGate(Account, Toasts);
+        Plan = new PlanViewModel(Licence, Toasts, log) { OpenPage = Opened.Add, CopyText = text => { Copied.Add(text); return true; } };
+        AccountView = new AccountViewModel(Account, Toasts, Plan, log);
         Downloads = new DownloadsViewModel(Host.Queue, Toasts, log, Gate) { SignIn = Gate.LogIn };
         Library = new LibraryViewModel(Host.Library, Downloads, Toasts, log);
         Marks = new CardMarks(Library, Downloads);
+        var prefs = Settings.Current;
+        Player = new PlayerViewModel(Host.Episodes, () => Task.FromResult(true), null, () => Account.IsSignedIn, log, false,
+            new PlayerPrefs(prefs.PlayerVolume, prefs.PlayerMuted, prefs.PlayerRate, prefs.PlayerSubtitles ?? ""),
+            p => Settings.Update(s => s with { PlayerVolume = p.Volume, PlayerMuted = p.Muted, PlayerRate = p.Rate, PlayerSubtitles = p.Subtitles }),
+            prefs.PlayerFreeDramas, taken => Settings.Update(s => s with { PlayerFreeDramas = taken }))
+        {
+            SignIn = Account.SignInAsync, SeePlans = () => PlansShown++, FetchAhead = true,
+        };
         Sheet = new DramaSheetViewModel(Host.Details, Host.Options, Downloads, Toasts, log) { SignIn = Gate.LogIn };
         SettingsView = new SettingsViewModel(Host.Options, Shell, Settings, Library, Host.Cache, Toasts, "1.0.0")
         {
@@ -102,7 +119,7 @@ internal sealed class AppRig : IDisposable
         Ui.Dispose();
         Environment.SetEnvironmentVariable("TSD_LICENCE_SERVER", null);
         Environment.SetEnvironmentVariable("TSD_STORE_SERVER", null);
-        _licenceServer.Dispose();
+        LicenceServer.Dispose();
         Store.Dispose();
     }
 }
