@@ -11,13 +11,16 @@ namespace DaltaNex.App;
 public static class Program
 {
     /// <summary>
-    /// The setter is private, and it is never assigned in this file.
+    /// Whether this is the sample run (<c>--sample</c> on the command line): sample dramas and
+    /// in-memory services, no engine. Set once, at the start of <see cref="Main"/>.
     /// </summary>
     public static bool SampleMode { get; private set; }
 
     [STAThread]
     static int Main(string[] args)
     {
+        SampleMode = args.Contains("--sample", StringComparer.OrdinalIgnoreCase);
+
         // Velopack MUST run before any other process work — Velopack invokes the
         // exe with install/update/uninstall args, and those need to short-circuit
         // here so the install/update/uninstall completes before WinUI ever spins

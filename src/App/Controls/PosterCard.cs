@@ -57,7 +57,7 @@ public sealed partial class PosterCard : UserControl
     private CardModel? _card;
     private CancellationTokenSource? _coverAsk;
     // One timer serves every card - there is one hover at a time.
-    private static DispatcherQueueTimer? s_prefetch;
+    private static Microsoft.UI.Dispatching.DispatcherQueueTimer? s_prefetch;
     private static PosterCard? s_resting;
 
     /// Whether this card shows a drama that has a folder on this PC.
@@ -137,6 +137,8 @@ public sealed partial class PosterCard : UserControl
     private sealed class CardAutomationPeer : FrameworkElementAutomationPeer, IInvokeProvider
     {
         private readonly PosterCard owner;
+
+        public CardAutomationPeer(PosterCard owner) : base(owner) => this.owner = owner;
 
         /// The peer answers for the card as Invoke.
         public void Invoke() => owner.Open();

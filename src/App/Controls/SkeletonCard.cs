@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Data;
 using DaltaNex.Presentation.Discover;
 
@@ -153,4 +154,25 @@ public sealed class NullToCollapsedConverter : IValueConverter
 
     public object ConvertBack(object value, Type targetType, object parameter, string language) =>
         throw new NotSupportedException();
+}
+
+/// <summary>A card still to come: the card's shape in placeholder colour, shimmering while it waits.</summary>
+public sealed partial class SkeletonCard : UserControl
+{
+    // Read once: whether the system wants animations at all.
+    private static readonly bool Animate = new Windows.UI.ViewManagement.UISettings().AnimationsEnabled;
+
+    public SkeletonCard()
+    {
+        InitializeComponent();
+        AutomationProperties.SetAccessibilityView(this, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
+        TextRow.Height = new GridLength(64 * DaltaNex.App.Theme.TextScaling.Factor);
+    }
+
+    /// <summary>Starts or stops the shimmer; it only runs where the system animates.</summary>
+    public void Pulse(bool on)
+    {
+        if (on && Animate) Shimmer.Begin();
+        else Shimmer.Stop();
+    }
 }

@@ -1,33 +1,66 @@
+using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Threading;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Windowing;
 using Microsoft.Web.WebView2.Core;
 using DaltaNex.Services;
+using WinRT.Interop;
 
-namespace DaltaNex.Views;
+namespace DaltaNex.App.TikTok;
 
-public partial class LoginWindow : Window
+/// <summary>
+/// TikTok's own sign-in page in a window over the main one. The session's cookies are kept as
+/// soon as TikTok sets them; the window reports back when it closes.
+/// </summary>
+public sealed partial class SignInWindow : Window
 {
-    private System.Windows.Threading.DispatcherTimer? _timer;
+    private DispatcherQueueTimer? _timer;
     private bool _profileCaptured;
+    private readonly TaskCompletionSource _closed = new();
 
     /// <summary>True once a sessionid cookie has been captured.</summary>
     public bool CapturedSession { get; private set; }
 
-    public LoginWindow()
+    /// <summary>A sign-in window owned by the main window <paramref name="ownerHwnd"/>, in its colours.</summary>
+    public SignInWindow(nint ownerHwnd, ElementTheme theme)
     {
         InitializeComponent();
-        DarkTitleBar.Apply(this);
-        Loaded += OnLoaded;
-        Closed += (_, _) => _timer?.Stop();
+        Root.RequestedTheme = theme;
+        Title = "Log in to TikTok";
+        // Owned by the main window, so it stays above it and goes with it.
+        SetWindowLongPtr(WindowNative.GetWindowHandle(this), GwlpHwndParent, ownerHwnd);
+        var scale = GetDpiForWindow(ownerHwnd) / 96.0;
+        AppWindow.Resize(new Windows.Graphics.SizeInt32((int)(520 * scale), (int)(760 * scale)));
+        if (AppWindow.Presenter is OverlappedPresenter presenter) presenter.IsMinimizable = false;
+        Closed += (_, _) =>
+        {
+            _timer?.Stop();
+            _closed.TrySetResult();
+        };
+        _ = OnLoadedAsync();
     }
 
-    private async void OnLoaded(object sender, RoutedEventArgs e)
+    /// <summary>Shows the window; done when it closes.</summary>
+    public Task ShowAsync()
+    {
+        Activate();
+        return _closed.Task;
+    }
+
+    private const int GwlpHwndParent = -8;
+
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
+    private static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
+
+    [DllImport("user32.dll")]
+    private static extern uint GetDpiForWindow(nint hwnd);
+
+    private async Task OnLoadedAsync()
     {
         try
         {
             // Uses the shared WebView2 data folder, so the sign-in persists in the same profile.
-            var env = await CoreWebView2Environment.CreateAsync(null, CookieStore.WebViewDir);
+            var env = await BrowserProfile.EnvironmentAsync();
             await Web.EnsureCoreWebView2Async(env);
             Web.CoreWebView2.NewWindowRequested += (_, args) =>
             {
@@ -43,7 +76,8 @@ public partial class LoginWindow : Window
             Web.CoreWebView2.Navigate("https://www.tiktok.com/login");
             // Polls every 2 seconds because sign-in finishes inside the page and raises no event
             // here.
-            _timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+            _timer = DispatcherQueue.CreateTimer();
+            _timer.Interval = TimeSpan.FromSeconds(2);
             _timer.Tick += async (_, _) => await CheckLoginAsync();
             _timer.Start();
         }
@@ -73,7 +107,8 @@ public partial class LoginWindow : Window
             {
                 // Saved on every tick while signed in, so the file keeps the newest cookies until
                 // the window closes.
-                CookieStore.SaveNetscape(cookies);
+                CookieStore.SaveNetscape(cookies.Select(c => new BrowserCookie(c.Name, c.Value, c.Domain, c.Path,
+                    c.IsSession ? null : DateTimeOffset.FromUnixTimeMilliseconds((long)(c.Expires * 1000)).UtcDateTime, c.IsSecure, c.IsHttpOnly)));
                 CapturedSession = true;
                 StatusText.Text = "Logged in ✓  session captured — click Done.";
                 DoneBtn.IsEnabled = true;
@@ -139,8 +174,7 @@ public partial class LoginWindow : Window
 
     private void DoneBtn_Click(object sender, RoutedEventArgs e)
     {
-        // Done is enabled only after capture, so this is true whenever Done is clicked.
-        DialogResult = CapturedSession;
+        // Done is enabled only after capture, so the session is in when it is clicked.
         Close();
     }
 }

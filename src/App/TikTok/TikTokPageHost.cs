@@ -3,21 +3,19 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Interop;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 using DaltaNex.Models;
+using DaltaNex.Services;
 
-namespace DaltaNex.Services;
+namespace DaltaNex.App.TikTok;
 
-public sealed class WebSearchService : ITikTokPage
+/// <summary>
+/// The one TikTok page the engine reaches TikTok through: a WebView2 kept out of sight in the
+/// window's <see cref="HiddenPageHost"/>, carrying the signed-in session. Calls take turns on it.
+/// </summary>
+public sealed class TikTokPageHost : ITikTokPage
 {
-    public static WebSearchService Instance { get; } = new();
-
-    private Panel? _host;
+    private HiddenPageHost? _host;
     private WebView2? _wv;
     private Task? _init;
     private TaskCompletionSource<string>? _pending;
@@ -27,7 +25,26 @@ public sealed class WebSearchService : ITikTokPage
     private bool _signingOut;
     private TaskCompletionSource<bool>? _pendingNav;
 
-    public void Attach(Panel host) => _host = host;
+    /// <summary>The window's hidden host the page lives in; set before <see cref="StartAsync"/>.</summary>
+    public void Attach(HiddenPageHost host) => _host = host;
+
+    /// <summary>Loads the page for the first time, after the window is up; a failure is tried again on the next call.</summary>
+    public async Task StartAsync()
+    {
+        await EnterAsync();
+        try { await EnsureAsync(); }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { App.Current.Log.Warn("TikTok page: couldn't start: " + ex.Message); }
+        finally { _gate.Release(); }
+    }
+
+    /// <summary>The signed-in account as the page shows it now, without going anywhere; null when it shows none.</summary>
+    public async Task<TikTokProfile?> ReadProfileAsync()
+    {
+        await EnterAsync();
+        try { return ParseProfile(await EvalAsync(HomeProbeJs, 12000, CancellationToken.None)); }
+        catch { return null; }
+        finally { _gate.Release(); }
+    }
 
     private async Task EnterAsync(CancellationToken ct = default)
     {
@@ -37,7 +54,7 @@ public sealed class WebSearchService : ITikTokPage
 
     private void ThrowIfStale()
     {
-        if (_signingOut || _holderLife != _life) throw new ObjectDisposedException(nameof(WebSearchService), "The TikTok session was signed out.");
+        if (_signingOut || _holderLife != _life) throw new ObjectDisposedException(nameof(TikTokPageHost), "The TikTok session was signed out.");
     }
 
     public async Task SignOutAndShutdownAsync()
@@ -63,7 +80,7 @@ public sealed class WebSearchService : ITikTokPage
         }
         try
         {
-            _wv?.Dispose();
+            _wv?.Close();
         }
         catch
         {
@@ -80,7 +97,7 @@ public sealed class WebSearchService : ITikTokPage
         _wv = null;
         // Waiters parked on a reply or a navigation are failed here, so their callers stop now
         // instead of running out their 30s or script timeout.
-        var gone = new ObjectDisposedException(nameof(WebSearchService), "The TikTok session was signed out.");
+        var gone = new ObjectDisposedException(nameof(TikTokPageHost), "The TikTok session was signed out.");
         var waiter = _pending;
         _pending = null;
         _pendingId = null;
@@ -103,21 +120,19 @@ public sealed class WebSearchService : ITikTokPage
 
     private async Task InitAsync()
     {
-        if (_host is null) throw new InvalidOperationException("WebSearchService.Attach was not called.");
+        if (_host is null) throw new InvalidOperationException("TikTokPageHost.Attach was not called.");
         var life = _life;
         try
         {
             // A 1x1, disabled, non-focusable control: it has to be in the visual tree for WebView2
             // to run, but it must never take input or focus.
-            _wv = new WebView2 { Width = 1, Height = 1, IsHitTestVisible = false, Focusable = false, IsEnabled = false };
-            KeyboardNavigation.SetIsTabStop(_wv, false);
-            KeyboardNavigation.SetTabNavigation(_wv, KeyboardNavigationMode.None);
-            KeyboardNavigation.SetControlTabNavigation(_wv, KeyboardNavigationMode.None);
-            KeyboardNavigation.SetDirectionalNavigation(_wv, KeyboardNavigationMode.None);
+            _wv = new WebView2 { Width = 1, Height = 1, IsHitTestVisible = false, IsTabStop = false, AllowFocusOnInteraction = false };
+            _wv.TabFocusNavigation = Microsoft.UI.Xaml.Input.KeyboardNavigationMode.Once;
+            _wv.XYFocusKeyboardNavigation = Microsoft.UI.Xaml.Input.XYFocusKeyboardNavigationMode.Disabled;
             _host.Children.Add(_wv);
             // The user data folder comes from CookieStore.WebViewDir, so the login cookies persist
             // between runs until sign-out deletes them.
-            var env = await CoreWebView2Environment.CreateAsync(null, CookieStore.WebViewDir);
+            var env = await BrowserProfile.EnvironmentAsync();
             await _wv.EnsureCoreWebView2Async(env);
             _wv.CoreWebView2.Settings.AreDevToolsEnabled = false;
             _wv.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
@@ -158,11 +173,11 @@ public sealed class WebSearchService : ITikTokPage
     private async Task NavigateAsync(string url, int settleMs, CancellationToken ct = default)
     {
         ThrowIfStale();
-        var core = _wv?.CoreWebView2 ?? throw new ObjectDisposedException(nameof(WebSearchService), "The hidden browser is not running.");
+        var core = _wv?.CoreWebView2 ?? throw new ObjectDisposedException(nameof(TikTokPageHost), "The hidden browser is not running.");
         var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The navigation is recorded here so sign-out can fail it right away.
         _pendingNav = tcs;
-        void Handler(object? s, CoreWebView2NavigationCompletedEventArgs e) => tcs.TrySetResult(e.IsSuccess);
+        void Handler(CoreWebView2 s, CoreWebView2NavigationCompletedEventArgs e) => tcs.TrySetResult(e.IsSuccess);
         core.NavigationCompleted += Handler;
         // A failed navigation still completes tcs, with false, and the result is not checked. Only
         // a timeout after 30s or cancellation throws.
@@ -191,7 +206,7 @@ public sealed class WebSearchService : ITikTokPage
     {
         await EnsureAsync();
         ct.ThrowIfCancellationRequested();
-        var core = _wv?.CoreWebView2 ?? throw new ObjectDisposedException(nameof(WebSearchService), "The hidden browser is not running.");
+        var core = _wv?.CoreWebView2 ?? throw new ObjectDisposedException(nameof(TikTokPageHost), "The hidden browser is not running.");
         var id = Guid.NewGuid().ToString("N");
         var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Only one script reply is awaited at a time. Every caller holds _gate, so a new call
@@ -205,7 +220,7 @@ public sealed class WebSearchService : ITikTokPage
             // so OnMessage can match the reply to this waiter. Scripts must call
             // window.chrome.webview.postMessage( spelled exactly this way, or their reply carries
             // no tag and is dropped.
-            await core.ExecuteScriptAsync(js.Replace("window.chrome.webview.postMessage(", "window.chrome.webview.postMessage('" + id + "|'+")).WaitAsync(cts.Token);
+            await core.ExecuteScriptAsync(js.Replace("window.chrome.webview.postMessage(", "window.chrome.webview.postMessage('" + id + "|'+")).AsTask().WaitAsync(cts.Token);
             return await tcs.Task.WaitAsync(cts.Token);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -693,7 +708,7 @@ public sealed class WebSearchService : ITikTokPage
 
     private static string Js(string s) => "\"" + s.Replace(@"\", @"\\").Replace("\"", "\\\"") + "\"";
 
-    private void OnMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+    private void OnMessage(CoreWebView2 sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         // Messages from pages outside the allow-list are dropped before their content is read.
         if (!TikTokUrls.IsAllowedPage(e.Source)) return; // only the pages we navigate ourselves may reply
