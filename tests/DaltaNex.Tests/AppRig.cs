@@ -76,6 +76,8 @@ internal sealed class AppRig : IDisposable
         Shell = new ShellViewModel(Settings);
         Toasts = new ToastViewModel();
         Host = EngineHost.Start(Ui, Settings, tiktok.Page, log);
+        // Downloads go to a folder of the test's own, never the user's Videos.
+        Host.Options.Update(o => o with { SaveFolder = TestData.NewFolder() });
         Account = new TestAccount(tiktok.Page);
         Licence = Host.StartLicence(Ui);
         Host.DramaHeld += (_, held) => Held.Add(held);

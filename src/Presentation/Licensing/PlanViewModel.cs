@@ -138,7 +138,8 @@ public sealed class PlanViewModel : Observable
         : Licensed ? new AccountCommand("View purchase", AccountAction.ViewTrace)
         : new AccountCommand("See plans", AccountAction.SeePlans);
     /// <summary>A line under the main button.</summary>
-    public AccountInlineMessage? MainButtonHint { get; private set; }
+    public AccountInlineMessage? MainButtonHint => MainButton?.Action == AccountAction.ViewTrace
+        ? new AccountInlineMessage("Opens your purchase on the store's site.", false) : null;
     /// <summary>Whether the tile shows the checkout being waited for.</summary>
     public bool ShowsTileWaiting => Waiting is not null && !Shows(AccountPart.Buy);
     /// <summary>The checkout being waited for; null when none is.</summary>
@@ -146,7 +147,7 @@ public sealed class PlanViewModel : Observable
     /// <summary>What opening the billing page came to.</summary>
     public AccountInlineMessage? BillingResult { get; private set; }
     /// <summary>The tile's links.</summary>
-    public IReadOnlyList<AccountCommand> TileLinks => !Checked ? Array.Empty<AccountCommand>() : new[] { new AccountCommand("Check again", AccountAction.Refresh) };
+    public IReadOnlyList<AccountCommand> TileLinks => !Checked || Subscribed ? Array.Empty<AccountCommand>() : CheckAgain;
 
     /// <summary>Whether the move question shows.</summary>
     public bool ShowsMoveConfirm { get; private set; }
@@ -174,7 +175,9 @@ public sealed class PlanViewModel : Observable
     /// <summary>The subscription's billing button.</summary>
     public AccountCommand? ManageButton => Subscribed ? new AccountCommand("Manage subscription", AccountAction.ManageBilling) : null;
     /// <summary>The subscription's links.</summary>
-    public IReadOnlyList<AccountCommand> SubscriptionLinks => Array.Empty<AccountCommand>();
+    public IReadOnlyList<AccountCommand> SubscriptionLinks => Subscribed ? CheckAgain : Array.Empty<AccountCommand>();
+
+    private static readonly AccountCommand[] CheckAgain = { new("Check again", AccountAction.Refresh) };
 
     /// <summary>When today's free dramas come back.</summary>
     public string? ResetText
