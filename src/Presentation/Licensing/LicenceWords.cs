@@ -20,6 +20,7 @@ public static class LicenceWords
         "still_waiting" => "The payment hasn't come through yet. If you paid, your key is on its way by email.",
         "expired_check_email" => "That checkout ran out. If you paid, your key is on its way by email.",
         "no_key" => "There's no key on this PC.",
+        "update_required" => "This version of the app is too old for the licence server. Update the app to go on.",
         _ when reason.StartsWith("paid_not_activated:", StringComparison.Ordinal)
             => "Your payment went through, but this PC couldn't be activated: " + KeyProblem(reason["paid_not_activated:".Length..]),
         _ when reason.StartsWith("offline", StringComparison.Ordinal)
