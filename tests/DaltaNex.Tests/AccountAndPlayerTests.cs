@@ -49,9 +49,9 @@ public sealed class AccountAndPlayerTests(StandIns tiktok)
         Assert.Equal(("$29.99", "once", true, "Best value"), (options[1].Price, options[1].Period, options[1].Featured, options[1].Badge));
 
         var buying = await rig.Ui.Get(() => plan.BuyAsync("month"));
+        await rig.Ui.Until(() => plan.ShowsBuyWaiting);
         await Task.Delay(500);
         Assert.False(buying.IsCompleted);
-        Assert.True(await rig.Ui.Get(() => plan.ShowsBuyWaiting));
         var checkout = Assert.Single(rig.Opened);
         rig.Store.MarkPaid(checkout[(checkout.LastIndexOf('/') + 1)..]);
         await buying;
