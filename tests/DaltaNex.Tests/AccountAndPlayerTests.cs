@@ -1,3 +1,4 @@
+using DaltaNex.Presentation;
 using DaltaNex.Presentation.Licensing;
 using DaltaNex.Presentation.Player;
 using DaltaNex.Services;
@@ -122,6 +123,27 @@ public sealed class AccountAndPlayerTests(StandIns tiktok)
         Assert.False(await rig.Ui.Get(() => player.TookFree(A)));
         await rig.Ui.Run(() => player.RunLockAsync(LockAction.SeePlans));
         Assert.Equal(1, rig.PlansShown);
+        await rig.Ui.Run(player.CloseAsync);
+        CookieStore.Clear();
+    }
+
+    [Fact]
+    public async Task ADramaListedInTodaysPlayerFreeDramasStaysLockedPastTheFreePreview()
+    {
+        var today = new FreeDramas(DateOnly.FromDateTime(DateTime.Now), new[] { A });
+        using var rig = await AppRig.StartAsync(tiktok, s => s with { PlayerFreeDramas = today });
+        SignIn();
+        var player = rig.Player;
+        var media = tiktok.Catalog.Dramas[0].Episodes[0].Formats[0].File;
+        var request = new PlayRequest(A, "Moonlit Vows", null, 6, 5) { LocalFiles = new Dictionary<int, string> { [5] = media }, StreamMissing = true };
+        await rig.Ui.Run(() => player.OpenAsync(request));
+        Assert.True(await rig.Ui.Get(() => player.TookFree(A) && player.Phase == PlayerPhase.Playing));
+
+        // Half way through episode 5, episode 6 isn't fetched ahead, and it plays only if the licence server says so.
+        await rig.Ui.Run(() => { player.UpdatePosition(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2)); return player.EndedAsync(); });
+        Assert.Equal((PlayerPhase.Locked, "Today's 2 free dramas are used", true),
+            await rig.Ui.Get(() => (player.Phase, player.LockView?.Title, player.IsLocked(6))));
+        Assert.DoesNotContain(rig.Log, line => line.Contains("episode 6"));
         await rig.Ui.Run(player.CloseAsync);
         CookieStore.Clear();
     }

@@ -59,20 +59,21 @@ internal sealed class AppRig : IDisposable
 
     private AppRig() { }
 
-    /// <summary>Starts the app's parts on the rig's UI thread.</summary>
-    public static async Task<AppRig> StartAsync(StandIns tiktok)
+    /// <summary>Starts the app's parts on the rig's UI thread, over a settings file that <paramref name="settings"/> wrote.</summary>
+    public static async Task<AppRig> StartAsync(StandIns tiktok, Func<Presentation.AppSettings, Presentation.AppSettings>? settings = null)
     {
         var rig = new AppRig();
         Environment.SetEnvironmentVariable("TSD_LICENCE_SERVER", rig.LicenceServer.Origin);
         Environment.SetEnvironmentVariable("TSD_STORE_SERVER", rig.Store.Origin);
-        await rig.Ui.Run(() => { rig.Build(tiktok); return Task.CompletedTask; });
+        await rig.Ui.Run(() => { rig.Build(tiktok, settings); return Task.CompletedTask; });
         return rig;
     }
 
-    private void Build(StandIns tiktok)
+    private void Build(StandIns tiktok, Func<Presentation.AppSettings, Presentation.AppSettings>? settings)
     {
         Action<string> log = line => { lock (Log) Log.Add(line); };
         Settings = AppSettingsStore.Load(Paths.SettingsFile, new AppLog(Paths.LogsFolder, 1 << 20));
+        if (settings is not null) Settings.Update(settings);
         Shell = new ShellViewModel(Settings);
         Toasts = new ToastViewModel();
         Host = EngineHost.Start(Ui, Settings, tiktok.Page, log);

@@ -378,7 +378,6 @@ public sealed class PlayerViewModel : Observable
 
     private async Task<PlayAccess> AccessAsync(string dramaId)
     {
-        if (TookFree(dramaId)) return new PlayAccess(true, false, "", 0, 0);
         if (_access.TryGetValue(dramaId, out var known)) return known;
         PlayAccess access;
         try { access = await _episodes.AccessAsync(dramaId); }
@@ -419,7 +418,7 @@ public sealed class PlayerViewModel : Observable
         if (!FetchAhead || _request is not { StreamMissing: true } request || Phase != PlayerPhase.Playing) return;
         var next = Episode + 1;
         if (next > request.EpisodeCount || Next is not null || Local(next) is not null || IsLocked(next) || _streams.ContainsKey(next)) return;
-        if (next > PreviewEpisodes && !(_access.TryGetValue(request.DramaId, out var access) && access.Allowed) && !TookFree(request.DramaId)) return;
+        if (next > PreviewEpisodes && !(_access.TryGetValue(request.DramaId, out var access) && access.Allowed)) return;
         var ct = _loading?.Token ?? CancellationToken.None;
         _ = FetchAsync();
 
