@@ -54,6 +54,7 @@ public sealed partial class MainWindow : Window
         AccountPanel.Follow(app.Account);
         AccountRow.LoadPicture = url => app.Covers.GetAsync(url);
         app.Account.PropertyChanged += OnAccountChanged;
+        app.Browse.PropertyChanged += OnBrowseChanged;
         AccountRow.Show(app.Account.Row ?? AccountRowModel.SignedOut);
         app.Page?.Attach(PageHost);
 
@@ -121,6 +122,7 @@ public sealed partial class MainWindow : Window
     {
         if (args.SelectedItem is not NavigationViewItem { Tag: string page } || !PageTypes.TryGetValue(page, out var type)) return;
         _shell.CurrentPage = page;
+        // Each page caches itself (NavigationCacheMode), so one page per key follows its view model.
         if (Pages.CurrentSourcePageType != type) Pages.Navigate(type);
     }
 
@@ -149,6 +151,14 @@ public sealed partial class MainWindow : Window
     {
         if (e.PropertyName == nameof(App.Current.Account.Row))
             DispatcherQueue.TryEnqueue(() => AccountRow.Show(App.Current.Account.Row ?? AccountRowModel.SignedOut));
+    }
+
+    private void OnBrowseChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        // Browse's Clear empties the search box too.
+        if (e.PropertyName != nameof(App.Current.Browse.Query) || App.Current.Browse.Query.Length > 0) return;
+        _searching = false;
+        SearchBox.Text = "";
     }
 
     private void OnShellChanged(object? sender, PropertyChangedEventArgs e)

@@ -38,7 +38,7 @@ public static class LibraryRepair
                 DramaId = drama.DramaId, DramaName = series.Name, Number = episode.Number, EpisodeId = episode.Id,
                 CoverUrl = drama.CoverUrl, DramaNumVideos = drama.NumVideos, DramaNumWatched = drama.NumWatched,
                 DramaCreateTime = drama.CreateTime, DramaLanguage = drama.Language, Desc = episode.Desc,
-                Quality = quality, Codec = AppSettings.Current.PreferredCodec,
+                Quality = quality, Codec = AppSettings.Current.PreferredCodec, SubLangs = AppSettings.Current.Subtitles ? "all" : "",
             });
             queued++;
         }

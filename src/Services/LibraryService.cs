@@ -210,7 +210,7 @@ public static class LibraryService
             try { File.Delete(partial); } catch { }
         }
         progress?.Report(100);
-        return $"Merged {episodes.Count} episodes · {LibrarySeries.FormatSize(new FileInfo(output).Length)}";
+        return $"Merged {episodes.Count} episode{(episodes.Count == 1 ? "" : "s")} · {LibrarySeries.FormatSize(new FileInfo(output).Length)}";
     }
 
     /// <summary>Turns ffmpeg's "-progress" lines into a percentage of <paramref name="total"/> seconds.</summary>

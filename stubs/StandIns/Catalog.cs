@@ -29,6 +29,8 @@ public sealed class CatalogDrama
     public long NumWatched { get; set; }
     public long CreateTime { get; set; }
     public bool IsLimitedFree { get; set; }
+    /// <summary>Whether TikTok returns its details only to a signed-in visitor.</summary>
+    public bool NeedsSession { get; set; }
     /// <summary>A JPEG file served as the cover; none when null.</summary>
     public string? CoverFile { get; set; }
     /// <summary>The store regions it is offered in ("US", "UK", …); everywhere when empty.</summary>

@@ -32,9 +32,9 @@ public sealed class TikTokServer(Catalog catalog) : LoopbackServer
         switch (path)
         {
             case "/api/drama/detail/":
-                Json(resp, FindDrama(q["dramaId"]) is { } d
-                    ? (object)new { statusCode = 0, dramaInfo = DramaNode(d) }
-                    : new { statusCode = 10404, statusMsg = "drama not found" });
+                Json(resp, FindDrama(q["dramaId"]) is not { } d ? new { statusCode = 10404, statusMsg = "drama not found" }
+                    : d.NeedsSession && !signedIn ? new { statusCode = 8, statusMsg = "login required" }
+                    : (object)new { statusCode = 0, dramaInfo = DramaNode(d) });
                 return;
             case "/api/drama/video_list/":
                 if (FindDrama(q["dramaId"]) is not { } drama) { Json(resp, new { statusCode = 10404, statusMsg = "drama not found" }); return; }

@@ -57,6 +57,21 @@ public sealed class DownloadsTests(StandIns tiktok)
     }
 
     [Fact]
+    public async Task DialogThatWantedASessionLoadsTheDramaOnceSomeoneSignsIn()
+    {
+        using var rig = await AppRig.StartAsync(tiktok);
+        var sheet = rig.Sheet;
+        await rig.Ui.Run(() => sheet.OpenAsync(new DramaCard(D, "Slow Burn")));
+        Assert.Equal((SheetState.Problem, true), await rig.Ui.Get(() => (sheet.State, sheet.NeedsSignIn)));
+
+        SignIn();
+        Assert.True(await rig.Ui.Get(() => rig.Gate.LogInAsync()).Unwrap());
+        await rig.Ui.Until(() => sheet.State == SheetState.Ready);
+        Assert.Equal((false, "Download all 1"), await rig.Ui.Get(() => (sheet.NeedsSignIn, sheet.DownloadLabel)));
+        CookieStore.Clear();
+    }
+
+    [Fact]
     public async Task QuickDownloadMarksTheCardQueuedAndTheLibraryMarksItDownloaded()
     {
         using var rig = await AppRig.StartAsync(tiktok);
@@ -152,6 +167,28 @@ public sealed class DownloadsTests(StandIns tiktok)
         await rig.Ui.Run(library.DeletePickedAsync);
         Assert.False(Directory.Exists(whole));
         Assert.Equal((1, false), await rig.Ui.Get(() => (library.AllCount, library.IsSelecting)));
+        CookieStore.Clear();
+    }
+
+    [Fact]
+    public async Task LibraryUpdateWantsASessionAndTakesTheSubtitlesSetting()
+    {
+        using var rig = await AppRig.StartAsync(tiktok);
+        var root = TestData.NewFolder();
+        await rig.Ui.Run(() => { rig.SettingsView.ChangeFolder(root); rig.SettingsView.SetSubtitles(true); return Task.CompletedTask; });
+        SeriesFolder(root, A, "Moonlit Vows", 3, 1, 3);
+        var library = rig.Library;
+        await rig.Ui.Run(library.ActivateAsync);
+
+        await rig.Ui.Run(library.UpdateAllAsync);
+        Assert.Empty(rig.Host.Engine.Jobs);
+        Assert.Equal("Log in to TikTok to download", (await rig.Ui.Get(() => rig.Toasts.Toasts.Last())).Text);
+
+        SignIn();
+        await rig.Ui.Run(library.UpdateAllAsync);
+        var job = Assert.Single(rig.Host.Engine.Jobs);
+        Assert.Equal((EpisodeId(A, 2), "all"), (job.EpisodeId, job.SubLangs));
+        await rig.Ui.Run(() => { rig.SettingsView.SetSubtitles(false); return Task.CompletedTask; });
         CookieStore.Clear();
     }
 

@@ -142,6 +142,32 @@ public sealed class EngineHostTests(StandIns tiktok)
     }
 
     [Fact]
+    public async Task AnUpdatesDownloadProgressIsRaisedOnTheWindowsThread()
+    {
+        using var rig = await AppRig.StartAsync(tiktok);
+        var threads = new List<int>();
+        var (updater, updates) = await rig.Ui.Get(() =>
+        {
+            var feed = new FeedUpdater();
+            feed.Changed += (_, _) => threads.Add(Environment.CurrentManagedThreadId);
+            return (feed, new UpdatesViewModel(feed, rig.Toasts, TimeProvider.System, (_, _) => { }, () => false, _ => { }));
+        });
+        await rig.Ui.Run(updater.CheckAsync);
+        await rig.Ui.Until(() => updater.Percent == 100);
+        Assert.Equal("Version 2.0.0 is ready · restart to update", await rig.Ui.Get(() => updates.StatusText));
+        Assert.All(await rig.Ui.Get(() => threads.ToList()), id => Assert.Equal(rig.Ui.Thread.ManagedThreadId, id));
+    }
+
+    /// <summary>An update feed with version 2.0.0, whose download reports from a thread of its own, as Velopack's does.</summary>
+    private sealed class FeedUpdater() : AppUpdater("1.0.0")
+    {
+        public override bool Restart() => false;
+        public override void FinishOnQuit() { }
+        protected override Task<(string Version, string? Notes)?> FindAsync() => Task.FromResult<(string, string?)?>(("2.0.0", null));
+        protected override Task DownloadAsync(Action<int> percent) => Task.Run(() => { percent(50); percent(100); });
+    }
+
+    [Fact]
     public void InstallerHooksTellTheInstallersCallFromANormalStart()
     {
         var installed = new HashSet<string> { Path.Combine("/apps/dramas", "Update.exe") };

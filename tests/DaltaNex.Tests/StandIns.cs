@@ -13,7 +13,7 @@ public sealed class StandIns : IDisposable
     public const string Name = "stand-ins";
 
     // Drama A has three episodes, so with two items a page its list comes in two pages. Drama D's
-    // media comes slowly.
+    // media comes slowly, and its details only to a signed-in visitor.
     public const string A = "7400000000000000001", B = "7400000000000000002", C = "7400000000000000003",
                         D = "7400000000000000004";
     public const string PlainVideo = "7420000000000000001";
@@ -47,6 +47,7 @@ public sealed class StandIns : IDisposable
             Account = new CatalogAccount { Nickname = "Viewer", UniqueId = "viewer" },
         };
         Catalog.Dramas[3].Episodes[0].Formats[0].BytesPerSecond = 4000;
+        Catalog.Dramas[3].NeedsSession = true;
         Server = new TikTokServer(Catalog);
         Environment.SetEnvironmentVariable("TSD_TIKTOK_ORIGIN", Server.Origin);
     }

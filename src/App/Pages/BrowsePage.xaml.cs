@@ -19,6 +19,7 @@ public sealed partial class BrowsePage : Page
     public BrowsePage()
     {
         InitializeComponent();
+        NavigationCacheMode = Microsoft.UI.Xaml.Navigation.NavigationCacheMode.Required;
 
         _browse.PropertyChanged += OnBrowseChanged;
         ShowHeader();

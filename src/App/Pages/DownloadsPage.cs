@@ -22,6 +22,7 @@ public sealed partial class DownloadsPage : Page
     public DownloadsPage()
     {
         InitializeComponent();
+        NavigationCacheMode = Microsoft.UI.Xaml.Navigation.NavigationCacheMode.Required;
         Rows.ItemsSource = _downloads.Rows;
         // Every property change redraws the whole header, counts and filter.
         _downloads.PropertyChanged += OnDownloadsChanged;

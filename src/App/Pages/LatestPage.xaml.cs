@@ -11,6 +11,7 @@ public sealed partial class LatestPage : Page
     public LatestPage()
     {
         InitializeComponent();
+        NavigationCacheMode = Microsoft.UI.Xaml.Navigation.NavigationCacheMode.Required;
 
         // Subscribing before the first Show means no change between construction and display is
         // missed.

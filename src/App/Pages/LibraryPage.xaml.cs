@@ -21,6 +21,7 @@ public sealed partial class LibraryPage : Page
     public LibraryPage()
     {
         InitializeComponent();
+        NavigationCacheMode = Microsoft.UI.Xaml.Navigation.NavigationCacheMode.Required;
 
         // The tooltip is set here because its text holds quotes, which are awkward to write in the
         // markup.

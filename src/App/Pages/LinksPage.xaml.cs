@@ -22,6 +22,7 @@ public sealed partial class LinksPage : Page
     public LinksPage()
     {
         InitializeComponent();
+        NavigationCacheMode = Microsoft.UI.Xaml.Navigation.NavigationCacheMode.Required;
         _links.PropertyChanged += OnLinksChanged;
         // Draw once at construction so the page reflects the shared view model's current state,
         // which may already hold results or a running search.

@@ -29,6 +29,7 @@ public sealed partial class SettingsPage : Page
     public SettingsPage()
     {
         InitializeComponent();
+        NavigationCacheMode = Microsoft.UI.Xaml.Navigation.NavigationCacheMode.Required;
         MergeCard.Description = "Joins a finished drama into one file, \"Drama name (merged).mp4\". The sound is re-encoded to AAC; the picture is copied unless an episode's size differs";
         DeleteCard.Description = "Once a whole drama is merged and the file checks out, its episodes go to the Recycle Bin. On a drive without one they stay. Needs merging on";
 

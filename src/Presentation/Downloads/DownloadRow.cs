@@ -127,7 +127,7 @@ public sealed class DownloadRow : Observable
         OpenFolderLabel = "Open the folder of " + e.Title;
         Action = e.Held > 0 && !e.IsGoing
             ? e.HeldReason == "limit" ? RowAction.SeePlans : e.HeldReason?.StartsWith("offline", StringComparison.Ordinal) != false ? RowAction.Retry : RowAction.FixKey
-            : failed ? RowAction.Retry : RowAction.None;
+            : failed && !e.IsTask ? RowAction.Retry : RowAction.None;
         ShowAction = Action != RowAction.None;
         ShowsRetryIcon = Action == RowAction.Retry;
         ActionLabel = Action switch { RowAction.SeePlans => "See plans", RowAction.FixKey => "Your key", RowAction.Retry => "Retry", _ => "" };

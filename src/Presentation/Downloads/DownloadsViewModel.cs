@@ -29,6 +29,8 @@ public sealed class DownloadsViewModel : Observable
         Refresh();
     }
 
+    /// <summary>The gate queueing signs in through.</summary>
+    internal SignInGate Gate => _gate;
     /// <summary>Opens a folder in the file manager; the second argument hears whether it could.</summary>
     public Action<string, Action<bool>>? OpenFolder { get; init; }
     /// <summary>TikTok's sign-in.</summary>

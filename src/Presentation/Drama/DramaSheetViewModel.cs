@@ -53,7 +53,10 @@ public sealed class DramaSheetViewModel : Observable
     private int _opening;
     private bool _downloading;
 
-    /// <summary>The dialog over <paramref name="details"/>; its downloads go through <paramref name="downloads"/>.</summary>
+    /// <summary>
+    /// The dialog over <paramref name="details"/>; its downloads go through <paramref name="downloads"/>, and
+    /// a drama that wanted a session loads again once its gate signs in.
+    /// </summary>
     public DramaSheetViewModel(IDramaDetails details, IDownloadOptions options, DownloadsViewModel downloads, ToastViewModel toasts, Action<string> log)
     {
         _details = details;
@@ -63,6 +66,10 @@ public sealed class DramaSheetViewModel : Observable
         _log = log;
         _quality = options.Current.Quality;
         options.Changed += (_, _) => Raise(nameof(FolderPath));
+        downloads.Gate.Account.SignedIn += (_, _) =>
+        {
+            if (IsOpen && NeedsSignIn) _ = RetryAsync();
+        };
     }
 
     /// <summary>Plays the drama.</summary>
@@ -315,7 +322,7 @@ public sealed class DramaSheetViewModel : Observable
         {
             "1080p" => o.Height >= 1080,
             "720p" => o.Height is >= 720 and < 1080,
-            _ => o.Height <= 576,
+            _ => o.Height < 720,
         }).ToList();
 
     private void SelectEach(bool picked)

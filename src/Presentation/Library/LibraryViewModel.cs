@@ -15,6 +15,7 @@ public enum LibraryTab { OnThisPc = 0, Missing = 1 }
 public sealed class LibraryViewModel : Observable
 {
     private readonly ILibrary _library;
+    private readonly DownloadsViewModel _downloads;
     private readonly ToastViewModel _toasts;
     private readonly Action<string> _log;
     private readonly HashSet<string> _picked = new();
@@ -27,6 +28,7 @@ public sealed class LibraryViewModel : Observable
     public LibraryViewModel(ILibrary library, DownloadsViewModel downloads, ToastViewModel toasts, Action<string> log)
     {
         _library = library;
+        _downloads = downloads;
         _toasts = toasts;
         _log = log;
         _feed = NewFeed();
@@ -225,7 +227,8 @@ public sealed class LibraryViewModel : Observable
 
     private async Task UpdateAsync(IReadOnlyList<LibraryItem> items)
     {
-        if (_updating || items.Count == 0) return;
+        // Its downloads want a TikTok session, as every other download does.
+        if (_updating || items.Count == 0 || !_downloads.AllowsResume()) return;
         _updating = true;
         Raise(nameof(CanUpdateAll));
         try

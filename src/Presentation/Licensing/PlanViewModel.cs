@@ -22,6 +22,7 @@ public sealed class PlanViewModel : Observable
     private CancellationTokenSource? _waiting;
     private string? _checkoutUrl;
     private bool _activating;
+    private LicenceFacts? _succeededOn;
     private bool _moving;
     private bool _revealed;
 
@@ -31,7 +32,12 @@ public sealed class PlanViewModel : Observable
         _licence = licence;
         _toasts = toasts;
         _log = log;
-        licence.Changed += (_, _) => RaiseAll();
+        licence.Changed += (_, _) =>
+        {
+            // A notice of success stands until the licence moves on from what it was then.
+            if (Facts != _succeededOn) SuccessNotice = "";
+            RaiseAll();
+        };
     }
 
     /// <summary>Copies text; false when the clipboard refused.</summary>
@@ -185,7 +191,7 @@ public sealed class PlanViewModel : Observable
         get
         {
             if (!Shows(AccountPart.Today)) return null;
-            var left = DateTimeOffset.UtcNow.Date.AddDays(1) - DateTimeOffset.UtcNow.UtcDateTime;
+            var left = DateTime.Today.AddDays(1) - DateTime.Now;
             return left.TotalHours >= 1 ? $"Resets in {(int)left.TotalHours} h {left.Minutes} min" : $"Resets in {Math.Max(1, left.Minutes)} min";
         }
     }
@@ -285,6 +291,7 @@ public sealed class PlanViewModel : Observable
     public void ShowPlans()
     {
         ShowPlansRequest++;
+        ShowAccount?.Invoke();
         if (_plans is null && !_plansLoading) _ = LoadPlansAsync();
         RaiseAll();
     }
@@ -415,9 +422,9 @@ public sealed class PlanViewModel : Observable
             }
             else
             {
-                _problem = answer.Reason == "cooldown" && answer.CooldownUntil is { } until
+                Fail(answer.Reason == "cooldown" && answer.CooldownUntil is { } until
                     ? $"This key moved lately; it can move again on {until.ToLocalTime():MMM d, h:mm tt}."
-                    : LicenceWords.KeyProblem(answer.Reason);
+                    : LicenceWords.KeyProblem(answer.Reason));
                 if (paused.Count > 0) ResumeDownloads?.Invoke(paused);
             }
         }
@@ -465,7 +472,7 @@ public sealed class PlanViewModel : Observable
         {
             var answer = await act();
             if (answer.Ok) Succeed(success);
-            else _problem = LicenceWords.KeyProblem(answer.Reason);
+            else Fail(LicenceWords.KeyProblem(answer.Reason));
         }
         finally { _activating = false; }
     }
@@ -474,13 +481,21 @@ public sealed class PlanViewModel : Observable
     {
         _problem = null;
         SuccessNotice = notice;
+        _succeededOn = Facts;
         _toasts.Show(notice);
+    }
+
+    private void Fail(string problem)
+    {
+        _problem = problem;
+        SuccessNotice = "";
     }
 
     private void Focus(AccountFocus target)
     {
         FocusTarget = target;
         FocusRequest++;
+        ShowAccount?.Invoke();
         RaiseAll();
     }
 

@@ -9,6 +9,9 @@ public enum UpdateStage { Off, Idle, Checking, UpToDate, Downloading, Ready, Fai
 /// </summary>
 public abstract class AppUpdater : IDisposable
 {
+    // The thread the updater was made on (the window's): Changed is raised there.
+    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
+
     /// <summary>An updater for the app at <paramref name="version"/>.</summary>
     protected AppUpdater(string version) => Version = version;
 
@@ -66,7 +69,8 @@ public abstract class AppUpdater : IDisposable
             NewVersion = found.Value.Version;
             Notes = found.Value.Notes;
             Move(UpdateStage.Downloading);
-            await DownloadAsync(percent => { Percent = percent; Changed?.Invoke(this, EventArgs.Empty); });
+            // The download reports off the window's thread.
+            await DownloadAsync(percent => Post(() => { Percent = percent; Changed?.Invoke(this, EventArgs.Empty); }));
             Move(UpdateStage.Ready);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
@@ -96,6 +100,12 @@ public abstract class AppUpdater : IDisposable
     {
         Stage = stage;
         Changed?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void Post(Action action)
+    {
+        if (_context is null) action();
+        else _context.Post(_ => action(), null);
     }
 
     private sealed class OffUpdater : AppUpdater
