@@ -5,6 +5,8 @@ namespace DaltaNex.Services;
 /// </summary>
 public enum CatalogShelf { Trending = 7, NewReleases = 8, Latest = 9, All = 10 }
 
+public enum Skin { Dark, Light }
+
 /// <summary>The catalog's shelves (TikTok's drama channels), listed a page at a time through the page.</summary>
 public static class CatalogStageService
 {

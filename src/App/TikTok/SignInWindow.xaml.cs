@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Microsoft.UI.Dispatching;
-using Microsoft.UI.Windowing;
 using Microsoft.Web.WebView2.Core;
 using DaltaNex.Services;
 using WinRT.Interop;
@@ -26,18 +25,16 @@ public sealed partial class SignInWindow : Window
     {
         InitializeComponent();
         Root.RequestedTheme = theme;
-        Title = "Log in to TikTok";
         // Owned by the main window, so it stays above it and goes with it.
         SetWindowLongPtr(WindowNative.GetWindowHandle(this), GwlpHwndParent, ownerHwnd);
         var scale = GetDpiForWindow(ownerHwnd) / 96.0;
         AppWindow.Resize(new Windows.Graphics.SizeInt32((int)(520 * scale), (int)(760 * scale)));
-        if (AppWindow.Presenter is OverlappedPresenter presenter) presenter.IsMinimizable = false;
         Closed += (_, _) =>
         {
             _timer?.Stop();
             _closed.TrySetResult();
         };
-        _ = OnLoadedAsync();
+        Root.Loaded += OnLoaded;
     }
 
     /// <summary>Shows the window; done when it closes.</summary>
@@ -55,7 +52,7 @@ public sealed partial class SignInWindow : Window
     [DllImport("user32.dll")]
     private static extern uint GetDpiForWindow(nint hwnd);
 
-    private async Task OnLoadedAsync()
+    private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         try
         {

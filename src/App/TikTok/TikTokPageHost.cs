@@ -15,7 +15,7 @@ namespace DaltaNex.App.TikTok;
 /// </summary>
 public sealed class TikTokPageHost : ITikTokPage
 {
-    private HiddenPageHost? _host;
+    private Panel? _host;
     private WebView2? _wv;
     private Task? _init;
     private TaskCompletionSource<string>? _pending;
@@ -26,7 +26,7 @@ public sealed class TikTokPageHost : ITikTokPage
     private TaskCompletionSource<bool>? _pendingNav;
 
     /// <summary>The window's hidden host the page lives in; set before <see cref="StartAsync"/>.</summary>
-    public void Attach(HiddenPageHost host) => _host = host;
+    public void Attach(Panel host) => _host = host;
 
     /// <summary>Loads the page for the first time, after the window is up; a failure is tried again on the next call.</summary>
     public async Task StartAsync()
@@ -124,8 +124,8 @@ public sealed class TikTokPageHost : ITikTokPage
         var life = _life;
         try
         {
-            // A 1x1, disabled, non-focusable control: it has to be in the visual tree for WebView2
-            // to run, but it must never take input or focus.
+            // A 1x1, non-focusable element that takes no hits (WinUI's WebView2 has no IsEnabled): it
+            // has to be in the visual tree for WebView2 to run, but it must never take input or focus.
             _wv = new WebView2 { Width = 1, Height = 1, IsHitTestVisible = false, IsTabStop = false, AllowFocusOnInteraction = false };
             _wv.TabFocusNavigation = Microsoft.UI.Xaml.Input.KeyboardNavigationMode.Once;
             _wv.XYFocusKeyboardNavigation = Microsoft.UI.Xaml.Input.XYFocusKeyboardNavigationMode.Disabled;
