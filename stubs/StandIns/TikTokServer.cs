@@ -1,8 +1,9 @@
 // Stand-in for TikTok's web servers, for tests: an HTTP server on this machine's loopback that
 // serves, from the Catalog it is handed, every path the engine, the stand-in page and the yt-dlp
-// stand-in call: drama details, episode lists, search, the shelves (channels by views, by release,
-// by latest episode, or all, in a store region), a creator's dramas and videos, video details,
-// pages, redirects and media. The engine reaches it through TSD_TIKTOK_ORIGIN (TikTokUrls.ForRequest).
+// stand-in call: drama details (some for signed-in visitors only), episode lists, search, the
+// shelves (channels by views, by release, by latest episode, or all, in a store region), a
+// creator's dramas and videos, video details, pages, redirects and media. The engine reaches it
+// through TSD_TIKTOK_ORIGIN (TikTokUrls.ForRequest).
 using System.Collections.Specialized;
 using System.Net;
 using System.Text;
