@@ -1166,16 +1166,16 @@ namespace DaltaNex
             // Sequential: one series at a time.
             int requeued = 0;
             // Repairs are awaited one after another, so each one's resolver calls and re-queueing
-            // finish before the next starts. An exception stops the loop and reaches the async
-            // void handler.
+            // finish before the next starts. An exception stops the loop and is shown, as a single
+            // repair shows it.
             for (int i = 0; i < sel.Count; i++)
             {
                 // n is copied per iteration so each progress callback shows its own index, not the
                 // loop variable's final value.
                 int n = i + 1;
                 var p = new Progress<string>(m => LibrarySummary.Text = $"[{n}/{sel.Count}] {m}");
-                var r = await LibraryRepair.RunAsync(sel[i], _resolver, _engine, p);
-                requeued += r.Requeued;
+                try { requeued += (await LibraryRepair.RunAsync(sel[i], _resolver, _engine, p)).Requeued; }
+                catch (Exception ex) { LibrarySummary.Text = $"[{n}/{sel.Count}] Update failed: {ex.Message}"; return; }
             }
             LibrarySummary.Text = requeued > 0
                 ? $"Re-queued {requeued} episode(s) across {sel.Count} series — see the Queue tab."

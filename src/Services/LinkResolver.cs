@@ -60,7 +60,8 @@ public sealed class LinkResolver
     static async Task MergeParallelAsync(ExpandResult res, HashSet<string> seen, int count,
         Func<int, ExpandResult, HashSet<string>, Task> work, CancellationToken ct)
     {
-        // One bucket per index; a slot stays null only if its work throws, and the merge skips it.
+        // One bucket per index; a slot stays null only if its work throws, and the merge counts it
+        // as one failure.
         var buckets = new ExpandResult[count];
         // At most four items run together; navigations are further serialized by NavGate.
         using var gate = new SemaphoreSlim(4);
@@ -70,11 +71,12 @@ public sealed class LinkResolver
             // Each bucket gets a fresh seen set, so duplicates across items are removed only at
             // merge time.
             try { var bucket = new ExpandResult(); await work(i, bucket, new HashSet<string>()); buckets[i] = bucket; }
+            catch (Exception) when (!ct.IsCancellationRequested) { }
             finally { gate.Release(); }
         }));
         foreach (var bucket in buckets)
         {
-            if (bucket == null) continue;
+            if (bucket == null) { res.Failed++; continue; }
             res.Failed += bucket.Failed; res.NotTikTok += bucket.NotTikTok;
             // Keeps the first non-TikTok host in input order for the message.
             res.NotTikTokHost ??= bucket.NotTikTokHost;

@@ -1,3 +1,4 @@
+using System.Reflection;
 using DaltaNex.Services;
 using DaltaNex.Stubs;
 using static DaltaNex.Tests.StandIns;
@@ -33,6 +34,16 @@ public class TikTokAccessTests(StandIns tiktok)
         Assert.False(res.AnyLink);
         // A title holds no ids, so the caller searches it instead.
         Assert.Empty((await links.ExpandAsync("Moonlit Vows 2")).Dramas);
+        // A lookup that throws (the page timing out) fails its own id and keeps the others.
+        var timedOut = await new LinkResolver(DispatchProxy.Create<ITikTokPage, TimedOutPage>()).ExpandAsync($"{C} 7499999999999999999");
+        Assert.Equal(new[] { C }, timedOut.Dramas.Select(d => d.DramaId));
+        Assert.Equal(1, timedOut.Failed);
+    }
+
+    /// <summary>A TikTok page whose every call times out.</summary>
+    public class TimedOutPage : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => throw new TimeoutException("The page didn't answer.");
     }
 
     [Fact]

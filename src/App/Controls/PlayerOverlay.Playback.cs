@@ -117,9 +117,10 @@ public sealed partial class PlayerOverlay
             // caught and falls back to Windows' decoder, so the item is never left null.
             if (App.Current.Decoder != VideoDecoders.Windows)
             {
+                Windows.Storage.Streams.IRandomAccessStream? stream = null;
                 try
                 {
-                    var stream = await file.OpenReadAsync();
+                    stream = await file.OpenReadAsync();
                     source = await FFmpegMediaSource.CreateFromStreamAsync(stream, VideoDecoders.FFmpegConfig(App.Current.Decoder));
                     item = source.CreateMediaPlaybackItem();
                 }
@@ -127,6 +128,7 @@ public sealed partial class PlayerOverlay
                 {
                     source?.Dispose();
                     source = null;
+                    stream?.Dispose();
                 }
             }
             item ??= new MediaPlaybackItem(MediaSource.CreateFromStorageFile(file));

@@ -278,9 +278,10 @@ public sealed partial class PlayerOverlay : UserControl
     // Declining leaves the episode to Windows' decoder.
     private async Task<bool> OpenWithFFmpegAsync(Func<Task<IRandomAccessStream>> open, int load)
     {
+        IRandomAccessStream? stream = null;
         try
         {
-            var stream = await open();
+            stream = await open();
             var source = await FFmpegInteropX.FFmpegMediaSource.CreateFromStreamAsync(
                 stream, DaltaNex.App.Platform.VideoDecoders.FFmpegConfig(App.Current.Decoder));
             // True is returned for a stale load too, since nothing should fall back and the source
@@ -292,6 +293,8 @@ public sealed partial class PlayerOverlay : UserControl
         catch (Exception e) when (e is not OutOfMemoryException)
         {
             App.Current.Log.Warn($"FFmpeg couldn't open episode {_player.Episode}; Windows' decoder tries it. {e.GetType().Name}: {e.Message}");
+            // The fallback opens the episode afresh, so this stream is let go.
+            stream?.Dispose();
             return false;
         }
     }

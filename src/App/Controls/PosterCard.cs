@@ -286,7 +286,9 @@ public sealed partial class PosterCard : UserControl
             _ => ""
         };
         var count = card.Views.Length > 0 ? $", {card.Views} views" : "";
-        AutomationProperties.SetName(this, $"{card.AccessibleName}{count}{note}");
+        // While selecting, the name carries the pick state that ShowLocal gave it.
+        if (!(IsLocal && App.Current.Library.IsSelecting))
+            AutomationProperties.SetName(this, $"{card.AccessibleName}{count}{note}");
     }
 
     private async Task ShowCoverAsync(CardModel card)

@@ -40,7 +40,13 @@ public sealed class EngineTikTokAccount : ITikTokAccount
     public TikTokUser? User => _signedIn ? _user : null;
 
     public Task<bool> SignInAsync()
-        => _signingIn ??= SignInCoreAsync();
+    {
+        var signingIn = _signingIn ??= SignInCoreAsync();
+        // A window that finished before its first await ran the finally before the task was
+        // held, so it is let go here instead.
+        if (signingIn.IsCompleted) _signingIn = null;
+        return signingIn;
+    }
 
     public async Task<bool> SignOutAsync()
     {

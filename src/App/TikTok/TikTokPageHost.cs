@@ -155,9 +155,16 @@ public sealed class TikTokPageHost : ITikTokPage
         }
         catch
         {
-            // An init that fails is retried on the next call. This applies only if no sign-out
-            // happened meanwhile; otherwise sign-out has already reset _init.
-            if (life == _life) _init = null;
+            // An init that fails is retried on the next call, with a fresh browser: the failed one
+            // is closed and leaves the host. This applies only if no sign-out happened meanwhile;
+            // otherwise sign-out has already reset _init and removed the browser.
+            if (life == _life)
+            {
+                _init = null;
+                try { _wv?.Close(); } catch { }
+                if (_wv is not null) _host?.Children.Remove(_wv);
+                _wv = null;
+            }
             throw;
         }
     }

@@ -567,7 +567,10 @@ public sealed partial class AccountPopup : UserControl
         _shown = open;
         // The previous storyboard is stopped before the new one is built, and the new one starts
         // from the current Opacity and Rise.Y when closing. A close that lands halfway through the
-        // open fades from wherever the open had reached instead of jumping to full.
+        // open fades from wherever the open had reached instead of jumping to full. Both are read
+        // before Stop, which puts them back to their base values.
+        var opacity = Overlay.Opacity;
+        var rise = Rise.Y;
         _running?.Stop();
         _running = null;
 
@@ -607,10 +610,10 @@ public sealed partial class AccountPopup : UserControl
 
         var storyboard = new Storyboard();
         storyboard.Children.Add(Track(Overlay, nameof(Opacity),
-            open ? 0 : Overlay.Opacity, open ? 1 : 0, duration, spline));
+            open ? 0 : opacity, open ? 1 : 0, duration, spline));
         if (animated)
             storyboard.Children.Add(Track(Rise, nameof(TranslateTransform.Y),
-                open ? 12 : Rise.Y, open ? 0 : 12, duration, spline));
+                open ? 12 : rise, open ? 0 : 12, duration, spline));
         else
             Rise.Y = 0;
         storyboard.Completed += (_, _) =>

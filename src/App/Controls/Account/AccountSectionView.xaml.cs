@@ -41,7 +41,8 @@ public sealed partial class AccountSectionView : UserControl
         // The first section sits 18 above its label, later ones 20, so stacked sections keep a
         // steady rhythm.
         LabelText.Margin = new Thickness(0, slot.First ? 18 : 20, 0, 12);
-        // Only the last section draws the hairline, so adjacent groups never show two rules.
-        Rule.Visibility = slot.Last ? Visibility.Visible : Visibility.Collapsed;
+        // Every section draws the hairline under its group, so adjacent groups show one rule
+        // between them.
+        Rule.Visibility = Visibility.Visible;
     }
 }
