@@ -76,6 +76,12 @@ internal sealed class EngineCatalog(ITikTokPage page, Resolver resolver, Downloa
         {
             await turns.WaitAsync(ct);
             try { return await FindOneAsync(token, progress, ct); }
+            // A link whose lookup throws counts as one that failed, so the others keep what they found.
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                log($"Links: {token} couldn't be read: {ex.Message}");
+                return new LinkFinding(Array.Empty<DramaCard>(), Array.Empty<VideoCard>(), Array.Empty<ProfileCard>()) { Failed = 1 };
+            }
             finally { turns.Release(); }
         }));
         var dramas = new List<DramaCard>();

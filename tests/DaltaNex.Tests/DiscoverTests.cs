@@ -1,3 +1,5 @@
+using System.Reflection;
+using DaltaNex.Bridge;
 using DaltaNex.Presentation.Catalog;
 using DaltaNex.Presentation.Discover;
 using DaltaNex.Services;
@@ -121,6 +123,13 @@ public sealed class DiscoverTests
             return finding;
         });
         Assert.Equal((LinkState.Idle, 0, false), await rig.Ui.Get(() => (links.State, links.FoundCount, links.CanStop)));
+
+        // A link whose lookup throws (the page timing out) counts as failed; the other link's drama is kept.
+        var timedOut = DispatchProxy.Create<ITikTokPage, TikTokAccessTests.TimedOutPage>();
+        var found = await new EngineCatalog(timedOut, new Resolver(timedOut), DownloadEngineTests.NewEngine(), TestData.NewFolder(), _ => { })
+            .FindAsync($"https://www.tiktok.com/shortdrama/episode/{B} https://www.tiktok.com/@maker", null, default);
+        Assert.Equal(new[] { B }, found.Dramas.Select(d => d.Id));
+        Assert.Equal(1, found.Failed);
         CookieStore.Clear();
     }
 
