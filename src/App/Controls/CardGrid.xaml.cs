@@ -31,7 +31,7 @@ public sealed partial class CardGrid : UserControl {
 
     public CardGrid() {
         InitializeComponent();
-        Layout.MinItemWidth = 156;
+        Layout.MinItemWidth = PosterCard.MinCardWidth;
         Layout.MinItemHeight = PosterCard.MinCardHeight;
         Items.ItemsSource = _items;
         Items.ElementPrepared += (_, e) => {

@@ -162,10 +162,9 @@ public sealed partial class DramaSheet : UserControl
         // The key joins each choice's language, with "-" for the off choice, so a changed list of
         // languages rebuilds the chips while a changed selection only rechecks them.
         string languages = string.Join("|", choices.Select(choice => choice.Language ?? "-"));
-        string? previous = _subtitleLanguages;
         // The child count is compared too, so a row that was cleared or only partly built is never
         // indexed by the loop below.
-        bool rebuild = languages != previous || SubtitleRow.Children.Count != choices.Count;
+        bool rebuild = languages != _subtitleLanguages || SubtitleRow.Children.Count != choices.Count;
 
         if (rebuild)
         {
@@ -216,7 +215,7 @@ public sealed partial class DramaSheet : UserControl
 
             // The codec block rides on the name's Tag so ShowLadder can reach it without keeping a
             // second array.
-            _names[i]!.Tag = codec;
+            _names[i].Tag = codec;
 
             var item = new SegmentedItem { Content = cell, Padding = new Thickness(14, 0, 14, 0) };
 
@@ -250,10 +249,10 @@ public sealed partial class DramaSheet : UserControl
             var item = (SegmentedItem)QualityLadder.Items[i]!;
             // A rung counts as unavailable only once the episodes are listed; while loading or
             // after a problem every rung is disabled but keeps its normal look.
-            bool data = ready && !rung.IsAvailable;
+            bool unavailable = ready && !rung.IsAvailable;
 
             // An unavailable rung wears its own style; the others drop it again.
-            if (data)
+            if (unavailable)
             {
                 // Reassigning the same style would restyle the item again, so it is set only when
                 // it differs.
@@ -268,10 +267,10 @@ public sealed partial class DramaSheet : UserControl
             }
 
             item.IsEnabled = ready && rung.IsAvailable;
-            _names[i]!.Text = rung.Id;
-            _names[i]!.FontWeight = data ? FontWeights.Normal : FontWeights.SemiBold;
-            ((TextBlock)_names[i]!.Tag!).Text = rung.Codec;
-            AutomationProperties.SetName(item, rung.Id + " " + rung.Codec + (data ? ", not available for this drama" : ""));
+            _names[i].Text = rung.Id;
+            _names[i].FontWeight = unavailable ? FontWeights.Normal : FontWeights.SemiBold;
+            ((TextBlock)_names[i].Tag!).Text = rung.Codec;
+            AutomationProperties.SetName(item, rung.Id + " " + rung.Codec + (unavailable ? ", not available for this drama" : ""));
 
             if (rung.IsSelected)
             {
@@ -297,7 +296,7 @@ public sealed partial class DramaSheet : UserControl
             // An item with no width has not been laid out yet; placing a tip over it would give a
             // zero-sized tip at the wrong offset.
             bool dead = !item.IsEnabled && _sheet.State == SheetState.Ready && item.ActualWidth > 0;
-            _tips[i]!.Visibility = dead ? Visibility.Visible : Visibility.Collapsed;
+            _tips[i].Visibility = dead ? Visibility.Visible : Visibility.Collapsed;
 
             if (dead)
             {
@@ -307,8 +306,8 @@ public sealed partial class DramaSheet : UserControl
                 var offset = item.TransformToVisual(LadderTips).TransformPoint(default);
                 Canvas.SetLeft(_tips[i], offset.X);
                 Canvas.SetTop(_tips[i], offset.Y);
-                _tips[i]!.Width = item.ActualWidth;
-                _tips[i]!.Height = item.ActualHeight;
+                _tips[i].Width = item.ActualWidth;
+                _tips[i].Height = item.ActualHeight;
             }
         }
     }

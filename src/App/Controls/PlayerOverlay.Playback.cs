@@ -32,10 +32,9 @@ public sealed partial class PlayerOverlay
             DispatcherQueue.TryEnqueue(() => OnItemChanged(sender, e));
         list.ItemFailed += (_, e) => DispatcherQueue.TryEnqueue(() =>
         {
-            // The failed item is read here, on the playlist thread, so OnFailed can tell the
-            // lined-up episode apart from the one playing.
-            var failed = e.Item;
-            OnFailed(failed, $"{e.Error.ErrorCode}: {e.Error.ExtendedError?.Message}");
+            // The failed item goes along, so OnFailed can tell the lined-up episode apart from the
+            // one playing.
+            OnFailed(e.Item, $"{e.Error.ErrorCode}: {e.Error.ExtendedError?.Message}");
         });
         list.Items.Add(item);
         // The fields are set before the source is handed to the player, so an open or failure
@@ -90,10 +89,9 @@ public sealed partial class PlayerOverlay
         // A next episode is wanted only while playing; in any other phase a lined-up item is
         // dropped.
         var next = _player.Phase == PlayerPhase.Playing ? _player.Next : null;
-        var lined = _lined;
         // The lined-up item is checked by episode, so a changed next episode drops the old one
         // before a new one is lined up.
-        if (lined is not null && lined.Episode != next) DropLined();
+        if (_lined is not null && _lined.Episode != next) DropLined();
 
         if (next is null || _lined is not null || _list is null || !_opened) return;
         // No second attempt runs while one is pending, and none runs for an episode that already

@@ -37,7 +37,7 @@ public sealed partial class PosterCard : UserControl
     /// factor of 1.5 gives 244 + 64 × 1.5 = 340.
     /// </summary>
     public static double MinCardHeight => 244 + TextRowHeight * DaltaNex.App.Theme.TextScaling.Factor;
-    private const double TextRowHeight = 64;
+    internal const double TextRowHeight = 64;
     private const double TextGap = 10;
 
     private static readonly SolidColorBrush White = new(Colors.White);

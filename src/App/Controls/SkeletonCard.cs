@@ -166,7 +166,7 @@ public sealed partial class SkeletonCard : UserControl
     {
         InitializeComponent();
         AutomationProperties.SetAccessibilityView(this, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
-        TextRow.Height = new GridLength(64 * DaltaNex.App.Theme.TextScaling.Factor);
+        TextRow.Height = new GridLength(PosterCard.TextRowHeight * DaltaNex.App.Theme.TextScaling.Factor);
     }
 
     /// <summary>Starts or stops the shimmer; it only runs where the system animates.</summary>
