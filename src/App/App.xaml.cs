@@ -90,7 +90,7 @@ public partial class App : Microsoft.UI.Xaml.Application
     public PlayerViewModel Player { get; private set; } = null!;
     public SettingsViewModel SettingsView { get; private set; } = null!;
     public AccountViewModel Account { get; private set; } = null!;
-    /// <summary>The plan (#68): owned by the app, so a licence check is already
+    /// <summary>The plan: owned by the app, so a licence check is already
     /// running before anyone opens the Active page.</summary>
     public PlanViewModel Plan { get; private set; } = null!;
     public SignInGate Gate { get; private set; } = null!;
@@ -100,7 +100,7 @@ public partial class App : Microsoft.UI.Xaml.Application
     public UpdatePromptViewModel UpdatePrompt { get; private set; } = null!;
     /// <summary>The player's video decoder: FFmpeg unless the command line picks another.</summary>
     public VideoDecoder Decoder { get; private set; } = VideoDecoder.FFmpeg;
-    /// <summary>The one updater (#32): off until launch creates the real one.</summary>
+    /// <summary>The one updater: off until launch creates the real one.</summary>
     public AppUpdater Updater { get; private set; } = AppUpdater.Off(AppUpdates.Version);
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
@@ -144,7 +144,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         }
         else
         {
-            // The one TikTok page (#6, #22): the engine's fetches and the dialog's
+            // The one TikTok page: the engine's fetches and the dialog's
             // page share it.
             Page = new TikTokPageHost();
             // Engine is set in the same statement so that every later step, and the Player's
@@ -201,7 +201,7 @@ public partial class App : Microsoft.UI.Xaml.Application
             FreePlanHint = FreePlanHint
         };
         Decoder = VideoDecoders.FromCommandLine(Environment.GetCommandLineArgs()) ?? VideoDecoder.FFmpeg;
-        AppSettings imports = Settings.Current; // the player's own remembered prefs seed it
+        AppSettings saved = Settings.Current; // the player's own remembered prefs seed it
         Player = new PlayerViewModel(
             Engine?.Episodes ?? (IPlayerEpisodes)new FakePlayerEpisodes(),
             Codecs.HasHevcDecoderAsync,
@@ -210,13 +210,13 @@ public partial class App : Microsoft.UI.Xaml.Application
             () => tiktok.IsSignedIn,
             log.Info,
             Decoder == VideoDecoder.Windows,
-            new PlayerPrefs(imports.PlayerVolume, imports.PlayerMuted, imports.PlayerRate, imports.PlayerSubtitles ?? ""),
+            new PlayerPrefs(saved.PlayerVolume, saved.PlayerMuted, saved.PlayerRate, saved.PlayerSubtitles ?? ""),
             prefs => Settings.Update(s => s with
             {
                 PlayerVolume = prefs.Volume, PlayerMuted = prefs.Muted, PlayerRate = prefs.Rate,
                 PlayerSubtitles = prefs.Subtitles
             }),
-            imports.PlayerFreeDramas,
+            saved.PlayerFreeDramas,
             taken => Settings.Update(s => s with { PlayerFreeDramas = taken }))
         {
             SignIn = tiktok.SignInAsync,
@@ -260,9 +260,9 @@ public partial class App : Microsoft.UI.Xaml.Application
         };
         Links = new LinksViewModel(Catalog, log.Info, Gate)
         {
-            DownloadAll = drams => Downloads.DownloadAllAsync(drams),
-            DownloadVideos = vids => Downloads.DownloadVideosAsync(vids),
-            DownloadProfile = prof => Downloads.DownloadProfileAsync(prof),
+            DownloadAll = dramas => Downloads.DownloadAllAsync(dramas),
+            DownloadVideos = videos => Downloads.DownloadVideosAsync(videos),
+            DownloadProfile = profile => Downloads.DownloadProfileAsync(profile),
             // The Profiles tab's plan-aware intro: on the free plan a whole profile
             // counts as one of today's free dramas.
             ProfilePlanNote = () =>
@@ -271,7 +271,7 @@ public partial class App : Microsoft.UI.Xaml.Application
                 // The note shows only once the licence has been checked and found unlicensed;
                 // before the check, or on a paid plan, there is no note.
                 return facts is { Checked: true, Licensed: false }
-                    ? $"Free plan: a whole profile counts as 1 of today's {licence.Facts.FreeLimit} free dramas."
+                    ? $"Free plan: a whole profile counts as 1 of today's {facts.FreeLimit} free dramas."
                     : null;
             },
             SignIn = Gate.LogIn
@@ -305,7 +305,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         if (Page is { } page)
         {
             // The first load's a whole site: after the window is up, so its create never
-            // blocks the window's appearance (#33).
+            // blocks the window's appearance.
             _ = page.StartAsync();
         }
         SingleInstance.AnotherLaunch += (_, _) =>
@@ -334,8 +334,8 @@ public partial class App : Microsoft.UI.Xaml.Application
         }
     }
 
-    /// <summary>The download tools (#57): resolve-or-download off the startup path,
-    /// then refresh QuickYtDlp from its release once (#58).</summary>
+    /// <summary>The download tools: resolve-or-download off the startup path,
+    /// then refresh QuickYtDlp from its release once.</summary>
     private static async Task StartToolsAsync(DownloadTools tools)
     {
         if (await tools.EnsureAsync())
@@ -360,7 +360,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         await account.WarmUpAsync(true);
     }
 
-    /// <summary>TikTok's own sign-in, in its own window over the main one (#22);
+    /// <summary>TikTok's own sign-in, in its own window over the main one;
     /// the main window comes back to the front afterwards.</summary>
     private async Task ShowSignInWindowAsync()
     {
@@ -416,7 +416,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         }
     }
 
-    /// <summary>The account panel (#68): on the account itself, or on the plans.</summary>
+    /// <summary>The account panel: on the account itself, or on the plans.</summary>
     public void OpenAccount() => Account.Open(AccountOpening.ShowMine);
     public void SeePlans() => Account.Open(AccountOpening.Plans);
 

@@ -145,8 +145,7 @@ public sealed partial class DownloadsPage : Page
     {
         // Row buttons carry the drama id in Tag; a missing or non-string tag, or an id no longer
         // in Rows, yields null and the click does nothing.
-        object? tag = (sender as FrameworkElement)?.Tag;
-        if (tag is not string id) { return null; }
+        if ((sender as FrameworkElement)?.Tag is not string id) { return null; }
         return _downloads.Rows.FirstOrDefault(row => row.DramaId == id);
     }
 

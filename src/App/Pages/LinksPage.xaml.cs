@@ -69,7 +69,7 @@ public sealed partial class LinksPage : Page
         if (DownloadVideos.Style != downloadStyle) DownloadVideos.Style = downloadStyle;
 
         // A lone profile with nothing else found makes its download the primary action.
-        var menuOnly = !found && !videos && _links.ProfileCount == 1;
+        var profilePrimary = !found && !videos && _links.ProfileCount == 1;
 
         Busy.IsActive = working;
         Busy.Visibility = working ? Visibility.Visible : Visibility.Collapsed;
@@ -132,14 +132,14 @@ public sealed partial class LinksPage : Page
 
         var profilesShown = profiles ? _links.Profiles : Array.Empty<Presentation.Catalog.ProfileCard>();
         // The primary or secondary style is set on each button when the row is built, so a change
-        // in menuOnly forces a rebuild even when the list is the same.
-        if (profilesShown != _profilesShown || menuOnly != _profilePrimary)
+        // in profilePrimary forces a rebuild even when the list is the same.
+        if (profilesShown != _profilesShown || profilePrimary != _profilePrimary)
         {
             _profilesShown = profilesShown;
-            _profilePrimary = menuOnly;
+            _profilePrimary = profilePrimary;
             ProfileRows.Children.Clear();
             foreach (var profile in profilesShown)
-                ProfileRows.Children.Add(ProfileRow(profile, menuOnly));
+                ProfileRows.Children.Add(ProfileRow(profile, profilePrimary));
         }
 
         Grid.Feed = _links.Results;
