@@ -335,12 +335,12 @@ public partial class App : Microsoft.UI.Xaml.Application
     }
 
     /// <summary>The download tools: resolve-or-download off the startup path,
-    /// then refresh QuickYtDlp from its release once.</summary>
+    /// then bring yt-dlp up to its latest release once.</summary>
     private static async Task StartToolsAsync(DownloadTools tools)
     {
         if (await tools.EnsureAsync())
         {
-            await tools.FetchQuickYtDlpAsync();
+            await tools.FetchLatestYtDlpAsync();
         }
     }
 

@@ -6,7 +6,7 @@ namespace DaltaNex.Bridge;
 public sealed class DownloadTools(Action<string> log)
 {
     private readonly IProgress<string> _progress = new LogProgress(log);
-    private bool _fetchedQuick;
+    private bool _fetchedLatest;
 
     /// <summary>Fetches the tools that are missing; whether both are there afterwards.</summary>
     public async Task<bool> EnsureAsync()
@@ -24,10 +24,10 @@ public sealed class DownloadTools(Action<string> log)
     /// Once a run: yt-dlp is brought up to its latest release (TikTok changes under it often),
     /// unless it already is; a failure only goes to the log.
     /// </summary>
-    public async Task FetchQuickYtDlpAsync()
+    public async Task FetchLatestYtDlpAsync()
     {
-        if (_fetchedQuick || ToolLocator.YtDlpPath is not { } path) return;
-        _fetchedQuick = true;
+        if (_fetchedLatest || ToolLocator.YtDlpPath is not { } path) return;
+        _fetchedLatest = true;
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };

@@ -53,7 +53,7 @@ internal sealed class EngineEpisodes(DownloadEngine engine, Resolver resolver, L
     {
         CancellationTokenSource? stop;
         lock (_fetches)
-            if (_fetches.Remove(episode, out stop)) { }
+            _fetches.Remove(episode, out stop);
         try { stop?.Cancel(); } catch (ObjectDisposedException) { }
         _ = episode.Done.ContinueWith(_ =>
         {

@@ -180,10 +180,7 @@ internal sealed class EngineQueue : IDownloadQueue
     {
         var entries = new List<QueueEntry>();
         foreach (var group in _engine.Groups.ToList())
-        {
-            var jobs = group.Jobs.ToList();
-            entries.Add(EntryOf(group, jobs));
-        }
+            entries.Add(EntryOf(group, group.Jobs.ToList()));
         Entries = entries;
         Changed?.Invoke(this, EventArgs.Empty);
     }

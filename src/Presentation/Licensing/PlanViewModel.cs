@@ -138,7 +138,7 @@ public sealed class PlanViewModel : Observable
     /// <summary>The line under the headline.</summary>
     public string DetailLine => Licensed
         ? Facts.Plan is "month" or "year" ? $"{Facts.PlanName} subscription · billed until you cancel" : Facts.PlanName + " · yours to keep"
-        : $"Episodes 1 to 5 of every drama are free to watch. A plan unlocks every drama.";
+        : "Episodes 1 to 5 of every drama are free to watch. A plan unlocks every drama.";
     /// <summary>The tile's main button.</summary>
     public AccountCommand? MainButton => !Checked ? null
         : Licensed ? new AccountCommand("View purchase", AccountAction.ViewTrace)
