@@ -64,7 +64,7 @@ public sealed class EngineHost
     public static string DataFolder => AppPaths.DataDir;
 
     /// <summary>The 1.5.x settings' colours ("Dark" or "Light") when those settings exist; null otherwise.</summary>
-    public static string? OldTheme => File.Exists(AppSettings.PathFile) ? AppSettings.Current.Skin : null;
+    public static string? OldTheme => File.Exists(AppSettings.FilePath) ? AppSettings.Current.Skin : null;
 
     /// <summary>
     /// Starts the engine on the caller's thread (its queue changes run there) with the saved

@@ -44,7 +44,7 @@ public static class AppSettings
     /// Placed in the data folder beside cookies.json; initialised once when the class is first
     /// used.
     /// </summary>
-    internal static readonly string PathFile =
+    internal static readonly string FilePath =
         Path.Combine(CookieStore.DataDir, "settings.json");
 
     public static Settings Current { get; } = Load();
@@ -54,8 +54,8 @@ public static class AppSettings
         // A missing, unreadable or malformed file, or JSON null, all fall back to defaults; errors
         // never reach the caller.
         try {
-            if (File.Exists(PathFile))
-                return JsonSerializer.Deserialize<Settings>(File.ReadAllText(PathFile)) ?? new Settings();
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings();
         } catch { }
         return new Settings();
     }
@@ -64,7 +64,7 @@ public static class AppSettings
     {
         // Write failures are swallowed, so a save can silently fail and the file keeps its
         // previous contents.
-        try { File.WriteAllText(PathFile, JsonSerializer.Serialize(Current)); } catch { }
+        try { File.WriteAllText(FilePath, JsonSerializer.Serialize(Current)); } catch { }
     }
 
     public static void Reset()
@@ -86,6 +86,6 @@ public static class AppSettings
         Current.Overwrite = false;
         // The file is deleted rather than rewritten; the next load with no file yields the same
         // defaults.
-        try { if (File.Exists(PathFile)) File.Delete(PathFile); } catch { }
+        try { if (File.Exists(FilePath)) File.Delete(FilePath); } catch { }
     }
 }

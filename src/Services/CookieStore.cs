@@ -59,7 +59,7 @@ public static class CookieStore
     /// Persists the session cookies, replacing the stored ones. Called every 2 s while the
     /// sign-in window is open, so a failed write is left for the next call.
     /// </summary>
-    public static void SaveNetscape(IEnumerable<BrowserCookie> cookies)
+    public static void Save(IEnumerable<BrowserCookie> cookies)
     {
         lock (Sync)
         {

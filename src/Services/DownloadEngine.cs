@@ -611,13 +611,12 @@ public sealed class DownloadEngine
             next.Status = DownloadStatus.Downloading;
             next.StatusText = "Starting…";
             // The plan is fixed when the job starts.
-            var job = next;
             // The plan is read from the cached gate result: only a drama that passed the gate
             // without a licence counts as free, which adds the episode ownership check.
-            var freePlan = DownloadGate != null && _entitled.TryGetValue(job.DramaId, out var lic) && !lic;
+            var freePlan = DownloadGate != null && _entitled.TryGetValue(next.DramaId, out var lic) && !lic;
             var cts = new CancellationTokenSource();
-            job.Cts = cts;
-            _ = Task.Run(() => RunJobAsync(job, cts, freePlan));
+            next.Cts = cts;
+            _ = Task.Run(() => RunJobAsync(next, cts, freePlan));
         }
     }
 
@@ -907,7 +906,7 @@ public sealed class DownloadEngine
             // [482913]"; shorter ids are used whole.
             var suffix = " [" + (idPart.Length > 6 ? idPart.Substring(idPart.Length - 6) : idPart) + "]";
             // The folder name gets what's left of MaxPathChars after the root and the files inside.
-            var cap = Math.Clamp(MaxPathChars - OutputRoot.Length - PathTailChars, TotalParallelLimit, 120);
+            var cap = Math.Clamp(MaxPathChars - OutputRoot.Length - PathTailChars, 16, 120);
             var bare = SafeNames.Component(job.DramaName, cap);
             // A folder from the older naming scheme is reused if it's already there.
             // Reserved device names (CON/NUL/con.txt) never are.
@@ -933,7 +932,7 @@ public sealed class DownloadEngine
                     ? bareDir : idDir;
             }
             Directory.CreateDirectory(outDir);
-            var metaPath = Path.Combine(outDir, "_daltanex.json");
+            var metaPath = Path.Combine(outDir, SeriesMeta.FileName);
             // Written inside the lock, so the next job sees this folder as taken by this drama.
             if (!File.Exists(metaPath))
             {
@@ -959,7 +958,7 @@ public sealed class DownloadEngine
     // must not strand every job queued behind this one.
     private static FolderOwner ReadFolderOwner(string dir)
     {
-        var metaPath = Path.Combine(dir, "_daltanex.json");
+        var metaPath = Path.Combine(dir, SeriesMeta.FileName);
         // No metadata file: the folder counts as free and known, with no owner id.
         if (!File.Exists(metaPath)) return new FolderOwner(false, true);
         for (var tries = 0; tries < 2; tries++)
@@ -990,7 +989,7 @@ public sealed class DownloadEngine
     {
         try
         {
-            var metaPath = Path.Combine(outDir, "_daltanex.json");
+            var metaPath = Path.Combine(outDir, SeriesMeta.FileName);
             if (!File.Exists(metaPath))
             {
                 var meta = new SeriesMeta
@@ -1005,7 +1004,7 @@ public sealed class DownloadEngine
                 await File.WriteAllTextAsync(metaPath, JsonSerializer.Serialize(meta));
             }
             // Format-independent, like the metadata above, so a second quality reuses it.
-            var coverPath = Path.Combine(outDir, "_cover.jpg");
+            var coverPath = Path.Combine(outDir, SeriesMeta.CoverName);
             // The cover is fetched only once per folder; any network or write failure is swallowed
             // and the download goes on without it.
             if (!File.Exists(coverPath) && !string.IsNullOrEmpty(job.CoverUrl))
@@ -1126,18 +1125,18 @@ public sealed class DownloadEngine
         {
             var (_, stdout, _) = await MediaTools.RunAsync(psi, ct);
             // Accumulate across same-height duplicates — H.264 and HEVC can both offer a height.
-            var by = new Dictionary<int, (bool Hevc, bool H264)>();
+            var byHeight = new Dictionary<int, (bool Hevc, bool H264)>();
             // Format ids look like h264_720p or bytevc1_1080p.
-            foreach (System.Text.RegularExpressions.Match m in
-                     System.Text.RegularExpressions.Regex.Matches(stdout, @"\b(h264|bytevc1)_(\d+)p(?![a-zA-Z0-9])"))
+            foreach (Match m in
+                     Regex.Matches(stdout, @"\b(h264|bytevc1)_(\d+)p(?![a-zA-Z0-9])"))
             {
                 var height = int.Parse(m.Groups[2].Value);
                 var hevc = m.Groups[1].Value == "bytevc1";
-                by.TryGetValue(height, out var seen);
-                by[height] = (seen.Hevc || hevc, seen.H264 || !hevc);
+                byHeight.TryGetValue(height, out var seen);
+                byHeight[height] = (seen.Hevc || hevc, seen.H264 || !hevc);
             }
-            foreach (var h in by.Keys.OrderByDescending(h => h))
-                result.Add(new QualityTier($"{h}p", h, by[h].Hevc, by[h].H264));
+            foreach (var h in byHeight.Keys.OrderByDescending(h => h))
+                result.Add(new QualityTier($"{h}p", h, byHeight[h].Hevc, byHeight[h].H264));
         }
         catch { /* unknown — no tiers listed */ }
         return result;

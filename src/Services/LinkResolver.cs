@@ -37,17 +37,17 @@ public sealed class LinkResolver
         {
             var ids = Resolver.ParseDramaIds(text);
             await MergeParallelAsync(res, seen, ids.Count,
-                (i, bucket, bseen) => AddIdAsync(ids[i], bucket, bseen, log, ct), ct);
+                (i, bucket, bucketSeen) => AddIdAsync(ids[i], bucket, bucketSeen, log, ct), ct);
             return res;
         }
 
         res.AnyLink = true;
-        await MergeParallelAsync(res, seen, tokens.Length, (i, bucket, bseen) =>
+        await MergeParallelAsync(res, seen, tokens.Length, (i, bucket, bucketSeen) =>
         {
             string t = tokens[i];
             // Non-URL tokens that hold no drama id are skipped without counting as failures.
-            return LooksLikeUrl(t) ? ExpandUrlAsync(t, bucket, bseen, log, ct)
-                : Resolver.ParseDramaId(t) is { } b ? AddIdAsync(b, bucket, bseen, log, ct) : Task.CompletedTask;
+            return LooksLikeUrl(t) ? ExpandUrlAsync(t, bucket, bucketSeen, log, ct)
+                : Resolver.ParseDramaId(t) is { } dramaId ? AddIdAsync(dramaId, bucket, bucketSeen, log, ct) : Task.CompletedTask;
         }, ct);
         return res;
     }
@@ -104,8 +104,8 @@ public sealed class LinkResolver
         // is tried, and Failed counts once when all miss.
         if (await Resolver.IsDramaIdAsync(id, ct)) { Add(res, seen, Bare(id)); return; }
         log?.Report($"Looking up {id}…");
-        var a = await Resolver.AwemeToDramaIdAsync(id, ct);
-        if (a != null) { Add(res, seen, Bare(a)); return; }
+        var fromVideo = await Resolver.AwemeToDramaIdAsync(id, ct);
+        if (fromVideo != null) { Add(res, seen, Bare(fromVideo)); return; }
         var via = await NavAsync(() => _page.VideoToDramaIdAsync(id, null, ct));
         if (via != null) Add(res, seen, Bare(via)); else res.Failed++;
     }
@@ -128,17 +128,17 @@ public sealed class LinkResolver
         {
             log?.Report("Resolving short link…");
             // follow the redirect first
-            var t = TikTokUrls.Parse(await Resolver.FollowShortLinkAsync(url, ct));
+            var redirected = TikTokUrls.Parse(await Resolver.FollowShortLinkAsync(url, ct));
             // Recursion is taken only when the redirect lands off the short-link forms, so a short
             // link cannot loop back here.
-            if (t != null && !IsShortLink(t)) { await ExpandUrlAsync(t.AbsoluteUri, res, seen, log, ct); return; }
+            if (redirected != null && !IsShortLink(redirected)) { await ExpandUrlAsync(redirected.AbsoluteUri, res, seen, log, ct); return; }
             // fall back to loading the page
-            var (id, title) = await NavAsync(() => _page.NavResolveVideoAsync(url, ct));
+            var (id, finalUrl) = await NavAsync(() => _page.NavResolveVideoAsync(url, ct));
             if (id != null) { Add(res, seen, Bare(id)); return; }
             // The second value is parsed as a URL here; when it is not one, Parse returns null and
             // the link counts as failed.
-            var url2 = TikTokUrls.Parse(title);
-            if (url2 != null && !IsShortLink(url2)) { await ExpandUrlAsync(url2.AbsoluteUri, res, seen, log, ct); return; }
+            var landed = TikTokUrls.Parse(finalUrl);
+            if (landed != null && !IsShortLink(landed)) { await ExpandUrlAsync(landed.AbsoluteUri, res, seen, log, ct); return; }
             res.Failed++;
             return;
         }
@@ -152,11 +152,11 @@ public sealed class LinkResolver
             log?.Report("Resolving PineDrama link…");
             var (id, canon) = await NavAsync(() => _page.NavResolveVideoAsync(url, ct));
             if (id != null) { Add(res, seen, Bare(id)); return; }
-            var cu = TikTokUrls.Parse(canon);
+            var canonical = TikTokUrls.Parse(canon);
             // Recursion needs a different URL off the PineDrama hosts, so it cannot revisit this
             // branch.
-            if (cu != null && cu.AbsoluteUri != url && !IsPineDramaHost(cu))
-            { await ExpandUrlAsync(cu.AbsoluteUri, res, seen, log, ct); return; }
+            if (canonical != null && canonical.AbsoluteUri != url && !IsPineDramaHost(canonical))
+            { await ExpandUrlAsync(canonical.AbsoluteUri, res, seen, log, ct); return; }
             res.Failed++;
             return;
         }
@@ -164,19 +164,19 @@ public sealed class LinkResolver
         if (vid.Success)
         {
             log?.Report("Finding the drama for this video…");
-            var aw = await Resolver.AwemeToDramaIdAsync(vid.Groups[1].Value, ct);
-            if (aw != null) { Add(res, seen, Bare(aw)); return; }
+            var fromVideo = await Resolver.AwemeToDramaIdAsync(vid.Groups[1].Value, ct);
+            if (fromVideo != null) { Add(res, seen, Bare(fromVideo)); return; }
             var via = await NavAsync(() => _page.VideoToDramaIdAsync(vid.Groups[1].Value, url, ct));
             if (via != null) Add(res, seen, Bare(via)); else res.Failed++;
             return;
         }
         // @handle profile
-        var prof = Regex.Match(path, @"^/@([A-Za-z0-9_.\-]+)");
+        var profile = Regex.Match(path, @"^/@([A-Za-z0-9_.\-]+)");
         // Profile scans run only on tiktok.com hosts; a handle path on tiktokw.us falls through to
         // id parsing.
-        if (prof.Success && TikTokUrls.IsCookieHost(TikTokUrls.SafeIdnHost(u)))
+        if (profile.Success && TikTokUrls.IsCookieHost(TikTokUrls.SafeIdnHost(u)))
         {
-            string handle = prof.Groups[1].Value;
+            string handle = profile.Groups[1].Value;
             log?.Report($"Scanning @{handle} for dramas…");
             var list = await NavAsync(() => _page.ScanProfileAsync(handle, log, ct));
             // An empty scan counts as one failure.
@@ -189,8 +189,8 @@ public sealed class LinkResolver
             return;
         }
 
-        var id2 = Resolver.ParseDramaId(url);
-        if (id2 != null) await AddIdAsync(id2, res, seen, log, ct);
+        var dramaId = Resolver.ParseDramaId(url);
+        if (dramaId != null) await AddIdAsync(dramaId, res, seen, log, ct);
         else res.Failed++;
     }
 

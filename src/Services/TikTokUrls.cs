@@ -36,12 +36,12 @@ public static class TikTokUrls
             string s = text.Trim();
             // When an http(s) URL is embedded after other text, only the embedded
             // URL is parsed.
-            int emb = s.IndexOf("http", StringComparison.OrdinalIgnoreCase);
+            int embedded = s.IndexOf("http", StringComparison.OrdinalIgnoreCase);
             // An http prefix at index 0 needs no cut; a later one is used only when a full scheme
             // follows, so words like "httpx" stay put.
-            if (emb > 0 && (string.Compare(s, emb, "https://", 0, 8, StringComparison.OrdinalIgnoreCase) == 0
-                         || string.Compare(s, emb, "http://", 0, 7, StringComparison.OrdinalIgnoreCase) == 0))
-                s = s.Substring(emb);
+            if (embedded > 0 && (string.Compare(s, embedded, "https://", 0, 8, StringComparison.OrdinalIgnoreCase) == 0
+                              || string.Compare(s, embedded, "http://", 0, 7, StringComparison.OrdinalIgnoreCase) == 0))
+                s = s.Substring(embedded);
             // Bare hosts such as "tiktok.com/@x" get https added so they parse as absolute.
             if (!s.Contains("://", StringComparison.Ordinal) && !s.StartsWith("//", StringComparison.Ordinal))
                 s = "https://" + s;

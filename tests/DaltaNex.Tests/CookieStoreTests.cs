@@ -12,7 +12,7 @@ public class CookieStoreTests
         Assert.Null(CookieStore.ForTool());
 
         var expires = new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        CookieStore.SaveNetscape(new[]
+        CookieStore.Save(new[]
         {
             new BrowserCookie("sessionid", "abc123", ".tiktok.com", "/", expires, true, true),
             new BrowserCookie("tt_csrf", "x", "www.tiktok.com", "/", null, false, false),

@@ -92,7 +92,7 @@ public sealed class StandIns : IDisposable
 
     /// <summary>Stores a session, as the sign-in window does.</summary>
     public static void SignIn()
-        => CookieStore.SaveNetscape(new[] { new BrowserCookie("sessionid", "s3ss10n", ".tiktok.com", "/", null, true, true) });
+        => CookieStore.Save(new[] { new BrowserCookie("sessionid", "s3ss10n", ".tiktok.com", "/", null, true, true) });
 
     /// <summary>Runs the machine's ffmpeg and waits for it.</summary>
     public static void Ffmpeg(params string[] args)

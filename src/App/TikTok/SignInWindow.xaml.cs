@@ -104,7 +104,7 @@ public sealed partial class SignInWindow : Window
             {
                 // Saved on every tick while signed in, so the file keeps the newest cookies until
                 // the window closes.
-                CookieStore.SaveNetscape(cookies.Select(c => new BrowserCookie(c.Name, c.Value, c.Domain, c.Path,
+                CookieStore.Save(cookies.Select(c => new BrowserCookie(c.Name, c.Value, c.Domain, c.Path,
                     c.IsSession ? null : DateTimeOffset.FromUnixTimeMilliseconds((long)(c.Expires * 1000)).UtcDateTime, c.IsSecure, c.IsHttpOnly)));
                 CapturedSession = true;
                 StatusText.Text = "Logged in ✓  session captured — click Done.";
