@@ -15,15 +15,13 @@ namespace DaltaNex.Stubs;
 /// <summary>The TikTok stand-in server.</summary>
 public sealed class TikTokServer(Catalog catalog) : LoopbackServer
 {
-    private readonly Catalog _catalog = catalog;
-
     protected override void Route(HttpListenerRequest req, HttpListenerResponse resp)
     {
         var path = req.Url!.AbsolutePath;
         var q = req.QueryString;
         var signedIn = req.Cookies["sessionid"] is { Value.Length: > 0 };
 
-        if (_catalog.Redirects.TryGetValue(path, out var target))
+        if (catalog.Redirects.TryGetValue(path, out var target))
         {
             resp.StatusCode = 302;
             resp.RedirectLocation = target;
@@ -49,11 +47,11 @@ public sealed class TikTokServer(Catalog catalog) : LoopbackServer
             case "/api/drama/search/":
                 if (!signedIn) { Json(resp, new { statusCode = 8, statusMsg = "login required" }); return; }
                 var keyword = q["keyword"] ?? "";
-                DramaList(resp, _catalog.Dramas.Where(x => x.Name.Contains(keyword, StringComparison.OrdinalIgnoreCase)).ToList(), q);
+                DramaList(resp, catalog.Dramas.Where(x => x.Name.Contains(keyword, StringComparison.OrdinalIgnoreCase)).ToList(), q);
                 return;
             case "/api/drama/channel/drama_list/":
                 var region = q["storeRegion"] ?? "";
-                var shelf = _catalog.Dramas.Where(x => x.Regions.Count == 0 || x.Regions.Contains(region));
+                var shelf = catalog.Dramas.Where(x => x.Regions.Count == 0 || x.Regions.Contains(region));
                 DramaList(resp, (q["channelId"] switch
                 {
                     "7" => shelf.OrderByDescending(x => x.NumWatched),
@@ -63,12 +61,12 @@ public sealed class TikTokServer(Catalog catalog) : LoopbackServer
                 }).ToList(), q);
                 return;
             case "/api/post/item_list/":
-                var poster = _catalog.Profiles.FirstOrDefault(p => p.SecUid == q["secUid"]);
-                var (posts, morePosts, nextPost) = Page(poster == null ? new() : _catalog.Videos.Where(v => v.Author == poster.Handle).ToList(), q);
+                var poster = catalog.Profiles.FirstOrDefault(p => p.SecUid == q["secUid"]);
+                var (posts, morePosts, nextPost) = Page(poster == null ? new() : catalog.Videos.Where(v => v.Author == poster.Handle).ToList(), q);
                 Json(resp, new { statusCode = 0, hasMore = morePosts, cursor = nextPost, itemList = posts.Select(v => ItemNode(v, null)) });
                 return;
             case "/api/drama/user/drama_list/":
-                var profile = _catalog.Profiles.FirstOrDefault(p => p.SecUid == q["secUid"]);
+                var profile = catalog.Profiles.FirstOrDefault(p => p.SecUid == q["secUid"]);
                 DramaList(resp, profile?.DramaIds.Select(FindDrama).OfType<CatalogDrama>().ToList() ?? new(), q);
                 return;
             case "/api/item/detail/":
@@ -78,7 +76,7 @@ public sealed class TikTokServer(Catalog catalog) : LoopbackServer
                 return;
             case "/passport/web/account/info/":
                 Json(resp, signedIn
-                    ? new { data = (object?)new { username = _catalog.Account.UniqueId, screen_name = _catalog.Account.Nickname, avatar_url = _catalog.Account.AvatarUrl } }
+                    ? new { data = (object?)new { username = catalog.Account.UniqueId, screen_name = catalog.Account.Nickname, avatar_url = catalog.Account.AvatarUrl } }
                     : new { data = (object?)null });
                 return;
             case "/":
@@ -96,7 +94,7 @@ public sealed class TikTokServer(Catalog catalog) : LoopbackServer
         else if ((m = Regex.Match(path, @"^/@[\w.-]+/(?:video|photo)/(\d+)$")).Success && FindVideo(m.Groups[1].Value) is { } video)
             Page(resp, new Dictionary<string, object> { ["webapp.video-detail"] = new { statusMsg = "", itemInfo = new { itemStruct = ItemNode(video.Video, video.Drama) } } });
         else if ((m = Regex.Match(path, @"^/@([\w.-]+)$")).Success
-                 && _catalog.Profiles.FirstOrDefault(p => p.Handle == m.Groups[1].Value) is { } user)
+                 && catalog.Profiles.FirstOrDefault(p => p.Handle == m.Groups[1].Value) is { } user)
             Page(resp, new Dictionary<string, object> { ["webapp.user-detail"] = new { userInfo = new { user = new { secUid = user.SecUid, uniqueId = user.Handle, nickname = user.Nickname } } } });
         else if ((m = Regex.Match(path, @"^/shortdrama/episode/(\d+)$")).Success && FindDrama(m.Groups[1].Value) != null)
             Page(resp, new { });
@@ -104,19 +102,19 @@ public sealed class TikTokServer(Catalog catalog) : LoopbackServer
             resp.StatusCode = 404;
     }
 
-    private CatalogDrama? FindDrama(string? id) => _catalog.Dramas.FirstOrDefault(d => d.Id == id);
+    private CatalogDrama? FindDrama(string? id) => catalog.Dramas.FirstOrDefault(d => d.Id == id);
 
     private (CatalogVideo Video, CatalogDrama? Drama)? FindVideo(string? id)
     {
-        foreach (var d in _catalog.Dramas)
+        foreach (var d in catalog.Dramas)
             if (d.Episodes.FirstOrDefault(e => e.Id == id) is { } e) return (e, d);
-        return _catalog.Videos.FirstOrDefault(v => v.Id == id) is { } v ? (v, null) : null;
+        return catalog.Videos.FirstOrDefault(v => v.Id == id) is { } v ? (v, null) : null;
     }
 
     private (List<T> Items, bool HasMore, string Cursor) Page<T>(List<T> all, NameValueCollection q)
     {
         int.TryParse(q["cursor"], out var from);
-        var count = int.TryParse(q["count"], out var c) && c > 0 ? Math.Min(c, _catalog.PageSize) : _catalog.PageSize;
+        var count = int.TryParse(q["count"], out var c) && c > 0 ? Math.Min(c, catalog.PageSize) : catalog.PageSize;
         var items = all.Skip(from).Take(count).ToList();
         return (items, from + items.Count < all.Count, (from + items.Count).ToString());
     }
